@@ -1,0 +1,11 @@
+namespace DorviNix.Dialogue
+{
+    /// <summary>
+    /// Which side of the dialogue box the speaker appears on.
+    /// </summary>
+    public enum DialogueSpeakerSide
+    {
+        Left,
+        Right,
+    }
+}
