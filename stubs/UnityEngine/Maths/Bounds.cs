@@ -1,0 +1,68 @@
+// Stand-in for the Unity engine: an axis-aligned box given by centre and extents.
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    public struct Bounds : IEquatable<Bounds>
+    {
+        private Vector3 m_Center;
+        private Vector3 m_Extents;
+
+        public Bounds(Vector3 center, Vector3 size)
+        {
+            m_Center = center;
+            m_Extents = size * 0.5f;
+        }
+
+        public Vector3 center
+        {
+            get => m_Center;
+            set => m_Center = value;
+        }
+
+        public Vector3 size
+        {
+            get => m_Extents * 2f;
+            set => m_Extents = value * 0.5f;
+        }
+
+        public Vector3 extents
+        {
+            get => m_Extents;
+            set => m_Extents = value;
+        }
+
+        public Vector3 min => m_Center - m_Extents;
+        public Vector3 max => m_Center + m_Extents;
+
+        public void SetMinMax(Vector3 min, Vector3 max)
+        {
+            m_Extents = (max - min) * 0.5f;
+            m_Center = min + m_Extents;
+        }
+
+        public void Encapsulate(Vector3 point)
+        {
+            SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+        }
+
+        public void Encapsulate(Bounds bounds)
+        {
+            Encapsulate(bounds.min);
+            Encapsulate(bounds.max);
+        }
+
+        public static bool operator ==(Bounds a, Bounds b) => a.m_Center == b.m_Center && a.m_Extents == b.m_Extents;
+        public static bool operator !=(Bounds a, Bounds b) => !(a == b);
+
+        public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
+        public override bool Equals(object other) => other is Bounds b && Equals(b);
+        public override int GetHashCode() => HashCode.Combine(m_Center, m_Extents);
+
+        public override string ToString()
+        {
+            return string.Format(CultureInfo.InvariantCulture, "Center: {0}, Extents: {1}", m_Center, m_Extents);
+        }
+    }
+}
