@@ -168,13 +168,17 @@ namespace DorviNix.Audio
 
             while (current != null && next != null)
             {
-                currentSource.clip = current;
-                currentSource.volume = musicVolume;
-                currentSource.Play();
+                // After a cross-fade the incoming track is already playing and goes on from there.
+                if (!currentSource.isPlaying)
+                {
+                    currentSource.clip = current;
+                    currentSource.volume = musicVolume;
+                    currentSource.Play();
+                }
 
                 // The fade starts crossFadeDuration before the track ends, e.g. a 120 s track with
                 // a 5 s fade waits 115 s; the 0.1 s floor covers tracks shorter than the fade.
-                float waitBeforeFade = Mathf.Max(0.1f, current.length - crossFadeDuration);
+                float waitBeforeFade = Mathf.Max(0.1f, current.length - currentSource.time - crossFadeDuration);
                 // Waits use unscaled time so the music keeps time when timeScale is 0.
                 yield return WaitRealtime(waitBeforeFade);
 

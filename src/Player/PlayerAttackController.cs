@@ -473,8 +473,8 @@ namespace DorviNix.Player
             var windupDuration = Mathf.Max(0f, activeAttack.HitMoment);
             var activeDuration = Mathf.Max(0.02f, activeAttack.ActiveDuration);
             var recoveryDuration = Mathf.Max(0f, activeAttack.RecoveryDuration);
-            // Length never drops below the sum of its phases: with hit moment 0.48, active 0.42,
-            // recovery 0.16 and a total of 1.18, the loop runs 1.18 s, since 0.48 + 0.42 + 0.16 =
+            // Length never drops below the sum of its phases: with hit moment 0.48, active 0.16,
+            // recovery 0.42 and a total of 1.18, the loop runs 1.18 s, since 0.48 + 0.16 + 0.42 =
             // 1.06 is shorter.
             var duration = Mathf.Max(activeAttack.TotalDuration, windupDuration + activeDuration + recoveryDuration);
             var vfxLeadTime = swingVfxPrefab != null
@@ -583,8 +583,8 @@ namespace DorviNix.Player
 
             var origin = GetAttackOrigin();
             // The overlap sphere is at least 0.55 of the reach, so a small radius still gathers
-            // colliders out to the sector edge. For example, distance 1.55 and radius 0.78 give
-            // max(0.78, 0.8525) = 0.8525. The sector test then filters by flat distance and angle
+            // colliders out to the sector edge. For example, distance 1.55 and radius 0.53 give
+            // max(0.53, 0.8525) = 0.8525. The sector test then filters by flat distance and angle
             // from the hero, not from this sphere's centre.
             var sphereRadius = Mathf.Max(activeAttack.HitRadius, activeAttack.HitDistance * 0.55f);
             // The buffer holds 48 colliders; any overlaps past that in the same query are not
@@ -1064,22 +1064,22 @@ namespace DorviNix.Player
         {
             return AttackDefinition.Create(
                 PlayerAttackKind.DiagonalRightLeft,
-                finisher: true,
-                dismember: true,
-                attackTrigger: "Attack_DiagonalRightLeft",
-                hitReactionTrigger: "Hit_DiagonalRightLeft",
+                finisherAttack: true,
+                requiresFinisherReadyTarget: true,
+                playerAnimationTrigger: "Attack_DiagonalRightLeft",
+                targetAnimationTrigger: "Hit_DiagonalRightLeft",
                 damage: 999f,
-                weakening: false,
-                requiresFinisherTarget: true,
-                distance: 1.55f,
-                radius: 0.78f,
-                angle: 105f,
+                clampToFinisherThreshold: false,
+                dismemberOnHit: true,
+                hitDistance: 1.55f,
+                pairedDistance: 0.78f,
+                hitAngle: 105f,
                 hitMoment: 0.48f,
-                recovery: 0.16f,
-                activeDuration: 0.42f,
-                duration: 1.18f,
+                activeDuration: 0.16f,
+                recoveryDuration: 0.42f,
+                totalDuration: 1.18f,
                 snapToPairedDistance: true,
-                faceSpeed: 20f,
+                faceTargetSpeed: 20f,
                 playerAnimationStateName: "Galahad_Attack_DiagonalRightLeft");
         }
 

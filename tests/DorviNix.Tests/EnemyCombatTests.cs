@@ -1,0 +1,305 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DorviNix;
+using DorviNix.Combat;
+using DorviNix.Enemies;
+using DorviNix.Player;
+using DorviNix.World;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+public class EnemyCombatTests : IDisposable
+{
+    private static readonly string[] Parts = new[] { "Left", "Right" }.SelectMany(side => new[] { "Body", "DownBody", "Hand", "Head", "UpBody" }.Select(part => side + part)).ToArray();
+    private readonly List<(KillCreditOwner Owner, GameObject Victim)> kills = new List<(KillCreditOwner, GameObject)>();
+    private Transform player;
+
+    /// <summary>A demon as the "Enemies/Demon_1_lvl" resource would be: a visual (Animator, part
+    /// renderers or CC_Base bones) under a root with CharacterController, TargetableEnemy, DemonAIController.</summary>
+    public static GameObject BuildDemon(string name, Vector3 position, bool parts = true, bool bones = false, bool ai = true)
+    {
+        var demon = new GameObject(name);
+        demon.transform.position = position;
+        var visual = new GameObject("Visual", typeof(Animator));
+        visual.transform.SetParent(demon.transform, false);
+        foreach (string part in parts ? Parts : new string[0])
+        {
+            GameObject mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            mesh.name = part;
+            mesh.transform.SetParent(visual.transform, false);
+            UnityEngine.Object.DestroyImmediate(mesh.GetComponent<Collider>());
+        }
+
+        Transform parent = visual.transform;
+        foreach (string bone in bones ? new[] { "CC_Base_Hip", "CC_Base_Waist", "CC_Base_Spine01" } : new string[0])
+        {
+            parent = new GameObject(bone) { transform = { parent = parent, localPosition = Vector3.up * 0.4f } }.transform;
+        }
+
+        demon.AddComponent<CharacterController>().center = Vector3.up;
+        demon.AddComponent<TargetableEnemy>();
+        EngineHost.SetField(demon.AddComponent<DemonAIController>(), "activeInPrototype", ai);
+        return demon;
+    }
+
+    /// <summary>Galahad (PlayerHealth, PlayerAttackController) at the origin facing +z, and the kill tracker.</summary>
+    private void Start(Action build)
+    {
+        UnityEngine.Random.InitState(3);
+        EngineHost.RegisterScene("T", () =>
+        {
+            var hero = new GameObject("Галахад", typeof(CharacterController), typeof(PlayerHealth), typeof(PlayerAttackController)) { tag = "Player" };
+            hero.GetComponent<CharacterController>().center = Vector3.up;
+            new GameObject("KillCreditTracker").AddComponent<KillCreditTracker>();
+            build();
+        });
+        EngineHost.Start("T", typeof(RuntimeHierarchy).Assembly);
+        player = GameObject.Find("Галахад").transform;
+        KillCreditTracker.KillRegistered += (owner, victim, reason) => kills.Add((owner, victim));
+        EngineHost.Step();
+    }
+
+    public EnemyCombatTests() => Dispose();
+
+    /// <summary>EnemyAttackCoordinator keeps its statics across runs (it has no reset): each test
+    /// starts and leaves it with free slots and no global pause.</summary>
+    public void Dispose()
+    {
+        Type coordinator = typeof(DemonAIController).Assembly.GetType("DorviNix.Enemies.EnemyAttackCoordinator");
+        ((HashSet<int>)coordinator.GetField("ActiveAttackers", (System.Reflection.BindingFlags)40).GetValue(null)).Clear();
+        coordinator.GetField("nextGlobalAttackTime", (System.Reflection.BindingFlags)40).SetValue(null, 0f);
+    }
+
+    private static T Find<T>(string name) where T : Component => GameObject.Find(name).GetComponent<T>();
+
+    private static void Swing(int count = 1)
+    {
+        for (int i = 0; i < count; i++)
+        {
+            EngineHost.PressMouse(0);
+            EngineHost.Step();
+            EngineHost.ReleaseMouse(0);
+            EngineHost.Run(1.4f);
+        }
+    }
+
+    private static void Finish()
+    {
+        EngineHost.PressKey(Key.F);
+        EngineHost.Step();
+        EngineHost.ReleaseKey(Key.F);
+        EngineHost.Run(1.3f);
+    }
+
+    private static List<string> Pieces()
+    {
+        Transform root = GameObject.Find("Runtime_DismemberedParts").transform;
+        return Enumerable.Range(0, root.childCount).Select(i => root.GetChild(i).name).ToList();
+    }
+
+    private static void AssertNoErrors() => Assert.DoesNotContain(EngineHost.Log, line => line.Contains("Exception"));
+
+    [Fact]
+    public void NormalHitsWeakenTheDemonToTheFinisherThresholdAndItDodgesOrFlinches()
+    {
+        Start(() => BuildDemon("Демон", new Vector3(0f, 0f, 1.1f), ai: false));
+        var enemy = Find<TargetableEnemy>("Демон");
+        var animator = enemy.GetComponentInChildren<Animator>();
+        foreach (string trigger in new[] { "Dodge", "Hit_Normal_01" })
+        {
+            animator.SetTrigger(trigger);
+            animator.ResetTrigger(trigger);
+        }
+
+        Swing();
+        Assert.Equal(0.66f, enemy.NormalizedHealth, 3);
+        Assert.True(animator.GetBool("Dodge"));
+        Swing(4);
+        Assert.True(enemy.IsAlive && enemy.IsWaitingForExecution && enemy.CanBeFinished);
+        Assert.Equal(0.2f, enemy.NormalizedHealth, 3);
+        Assert.True(animator.GetBool("Hit_Normal_01"));
+        Assert.Contains("F - Добить", EngineHost.ScreenTexts());
+        Assert.Empty(kills);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void TheDiagonalFinisherSplitsTheWaitingDemonAndCreditsGalahadOnce()
+    {
+        Start(() => BuildDemon("Демон", new Vector3(0f, 0f, 1.1f), ai: false));
+        var enemy = Find<TargetableEnemy>("Демон");
+        Swing(3);
+        Finish();
+        Assert.False(enemy.IsAlive);
+        Assert.Equal(new[] { (KillCreditOwner.Галахад, enemy.gameObject) }, kills);
+        Assert.Single(Pieces(), "Demon_DiagonalUpperPreparedHalf");
+        Assert.Single(Pieces(), "Demon_DiagonalLowerPreparedHalf");
+        Assert.All(enemy.GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void DeathFallsBackToPlainRemovalAndToTheRagdollAndTheBareCapsuleDiesToo()
+    {
+        Start(() => { });
+        var front = new Vector3(0f, 0f, 1.1f);
+        Func<GameObject> capsule = () =>
+        {
+            GameObject body = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            body.transform.position = front + Vector3.up;
+            body.AddComponent<CharacterController>();
+            body.AddComponent<TargetableEnemy>();
+            return body;
+        };
+        var bodies = new[] { () => BuildDemon("Plain", front, parts: false, ai: false), capsule, () => BuildDemon("Ragdoll", front, parts: false, bones: true, ai: false) }
+            .Select(build =>
+            {
+                GameObject body = build();
+                Swing(3);
+                Finish();
+                return body;
+            }).ToList();
+        Assert.True(bodies[0] == null && bodies[1] == null);
+        Assert.False(bodies[2].GetComponent<CharacterController>().enabled);
+        Assert.False(Find<Rigidbody>("CC_Base_Hip").isKinematic);
+        Assert.Equal(bodies.Select(body => (KillCreditOwner.Галахад, body)), kills);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void DemonsStrikeForEighteenOnlyInReachAndAngleAndAtMostTwoAtOnce()
+    {
+        var angles = new[] { 0f, 90f, 180f, 270f };
+        Start(() =>
+        {
+            foreach (float angle in angles)
+            {
+                var demon = BuildDemon("Demon_" + angle, Quaternion.Euler(0f, angle, 0f) * Vector3.forward * 1.2f);
+                // Facing the player, except the first, which turns its back; none move or turn.
+                demon.transform.rotation = Quaternion.Euler(0f, angle == 0f ? 0f : angle + 180f, 0f);
+                demon.GetComponentInChildren<Animator>().SetTrigger("Attack_01");
+                demon.GetComponentInChildren<Animator>().ResetTrigger("Attack_01");
+                EngineHost.SetField(demon.GetComponent<DemonAIController>(), "runSpeed", 0f);
+                EngineHost.SetField(demon.GetComponent<DemonAIController>(), "rotationSpeed", 0f);
+            }
+        });
+        var health = player.GetComponent<PlayerHealth>();
+        var animators = angles.Select(a => GameObject.Find("Demon_" + a).GetComponentInChildren<Animator>()).ToList();
+        var ends = new float[4];
+        var starts = new int[4];
+        int maxAtOnce = 0;
+        float damage = 0f;
+        for (int frame = 0; frame < 900; frame++)
+        {
+            float before = health.Current;
+            EngineHost.Step();
+            damage += before - health.Current;
+            for (int i = 0; i < 4; i++)
+            {
+                if (animators[i].GetBool("Attack_01"))
+                {
+                    animators[i].ResetTrigger("Attack_01");
+                    ends[i] = Time.time + 1.05f;
+                    starts[i]++;
+                }
+            }
+
+            maxAtOnce = Math.Max(maxAtOnce, ends.Count(end => end > Time.time));
+            if (health.Current < 40f)
+            {
+                health.HealFull();
+            }
+        }
+
+        // Only the three facing the player land, 18 each; the last two swings may not have landed yet.
+        int frontStarts = starts.Sum() - starts[0];
+        Assert.Equal(2, maxAtOnce);
+        Assert.True(starts[0] > 0 && frontStarts > 2);
+        Assert.Equal(0f, damage % 18f, 3);
+        Assert.InRange(damage / 18f, frontStarts - 2, frontStarts);
+
+        // Out of reach: the player steps away as a swing starts.
+        while (!animators.Skip(1).Any(a => a.GetBool("Attack_01")))
+        {
+            EngineHost.Step();
+        }
+
+        player.position = new Vector3(0f, 0f, -6f);
+        float held = health.Current;
+        EngineHost.Run(0.8f);
+        Assert.Equal(held, health.Current);
+    }
+
+    [Fact]
+    public void TheAltarFallsToFiveHitsAndKeepsTwoOfItsDemonsAlive()
+    {
+        EngineHost.RegisterResource("Enemies/Demon_1_lvl", () => BuildDemon("Demon_1_lvl", Vector3.zero));
+        Start(() => new GameObject("Altar", typeof(VillageDemonAltar)).transform.position = new Vector3(0f, 0f, 40f));
+        var altar = Find<VillageDemonAltar>("Altar");
+        Func<List<TargetableEnemy>> alive = () => UnityEngine.Object.FindObjectsByType<TargetableEnemy>(FindObjectsSortMode.None).Where(e => e.IsAlive).ToList();
+        EngineHost.Run(12f);
+        Assert.Equal(2, alive().Count);
+        Assert.All(alive(), e => Assert.InRange(Vector3.Distance(e.transform.position, altar.transform.position), 0f, 6.5f));
+        alive()[0].ReceiveAreaDamage(999f, null, false);
+        EngineHost.Run(6f);
+        Assert.Equal(2, alive().Count);
+
+        player.position = altar.transform.position - new Vector3(0f, 0f, 1.5f);
+        Swing(4);
+        Assert.False(altar.IsDestroyed);
+        Swing();
+        Assert.True(altar.IsDestroyed);
+        AssertNoErrors();
+    }
+
+    [Fact]
+    public void ClampedHitsNeverKillAndAFinisherNeedsAReadyTarget()
+    {
+        Start(() => BuildDemon("Демон", Vector3.zero, ai: false));
+        var enemy = Find<TargetableEnemy>("Демон");
+        AttackDefinition Hit(bool finisher, float damage, bool clamp) => AttackDefinition.Create(
+            PlayerAttackKind.VerticalTopDown, finisher, finisher, "A", "H", damage, clamp, finisher, 2f, 1f, 75f, 0.5f, 0.1f, 0.1f, 1f, false, 20f);
+        enemy.ReceiveAttack(Hit(true, 999f, false), player);
+        Assert.Equal(1f, enemy.NormalizedHealth);
+        enemy.ReceiveAttack(Hit(false, 5000f, true), player);
+        enemy.ReceiveAreaDamage(5000f, null, true);
+        Assert.True(enemy.IsAlive && enemy.CanBeFinished);
+        enemy.ReceiveAttack(Hit(false, 20f, false), player);
+        Assert.False(enemy.IsAlive);
+    }
+
+    [Fact]
+    public void EachVictimIsCreditedOnceToItsKillersSide()
+    {
+        Start(() =>
+        {
+            BuildDemon("A", new Vector3(3f, 0f, 0f), parts: false, ai: false);
+            BuildDemon("B", new Vector3(-3f, 0f, 0f), parts: false, ai: false);
+            new GameObject("Tagged") { tag = "Player" };
+            new GameObject("Rock");
+        });
+        Find<TargetableEnemy>("A").ReceiveAreaDamage(999f, Find<Transform>("B"), false);
+        Find<TargetableEnemy>("B").ReceiveAreaDamage(999f, null, false);
+        Assert.False(KillCreditTracker.RegisterKill(GameObject.Find("A"), player, "again"));
+        Assert.Equal(new[] { KillCreditOwner.Враг, KillCreditOwner.Окружение }, kills.Select(k => k.Owner));
+        Assert.Equal(KillCreditOwner.Галахад, KillCreditTracker.ResolveOwner(player));
+        Assert.Equal(KillCreditOwner.Галахад, KillCreditTracker.ResolveOwner(Find<Transform>("Tagged")));
+        Assert.Equal(KillCreditOwner.Окружение, KillCreditTracker.ResolveOwner(Find<Transform>("Rock")));
+    }
+
+    [Theory]
+    [InlineData(PlayerAttackKind.VerticalTopDown, "Demon_LeftPreparedHalf", "Demon_RightPreparedHalf")]
+    [InlineData(PlayerAttackKind.DiagonalRightLeft, "Demon_DiagonalUpperPreparedHalf", "Demon_DiagonalLowerPreparedHalf")]
+    [InlineData(PlayerAttackKind.HorizontalLeftToRight, "Demon_LowerPreparedHalf", "Demon_UpperPreparedHalf")]
+    [InlineData(PlayerAttackKind.HorizontalRightToLeft, "Demon_LowerPreparedHalf", "Demon_UpperPreparedHalf")]
+    public void TheSplitFollowsTheCutOfTheFinisher(PlayerAttackKind kind, string first, string second)
+    {
+        Start(() => BuildDemon("Демон", Vector3.zero, ai: false));
+        var enemy = Find<TargetableEnemy>("Демон");
+        enemy.ReceiveAreaDamage(999f, null, true);
+        enemy.ReceiveAttack(AttackDefinition.Create(kind, true, true, "A", "H", 999f, false, true, 1.55f, 0.78f, 105f, 0.48f, 0.16f, 0.42f, 1.18f, true, 20f), player);
+        Assert.Equal(new[] { first, second }, Pieces());
+    }
+}
