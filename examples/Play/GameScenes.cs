@@ -1,6 +1,11 @@
+using System.Linq;
 using System.Reflection;
 using DorviNix.Audio;
+using DorviNix.CameraRig;
+using DorviNix.Enemies;
+using DorviNix.Player;
 using DorviNix.UI;
+using DorviNix.World;
 using UnityEngine;
 
 namespace DorviNix.Play
@@ -12,11 +17,21 @@ namespace DorviNix.Play
     public static class GameScenes
     {
         public const string MainMenu = "MainMenu";
+        public const string Village = "PrototypeCombat";
+        public const string Capital = "HumanCapitalEntrance";
+
+        /// <summary>The renderers PreparedDemonDismembermentSplitter cuts a demon into.</summary>
+        private static readonly string[] DemonParts = new[] { "Left", "Right" }
+            .SelectMany(side => new[] { "Body", "DownBody", "Hand", "Head", "UpBody" }.Select(part => side + part))
+            .ToArray();
 
         public static void Register()
         {
             EngineHost.RegisterScene(MainMenu, () => new GameObject("Main Menu").AddComponent<MainMenuCorruptionController>());
+            EngineHost.RegisterScene(Village, BuildVillage);
+            EngineHost.RegisterScene(Capital, () => BuildPlayer());
             EngineHost.RegisterResource(DorviNixAudioCatalog.ResourcesPath, CreateAudioCatalog);
+            EngineHost.RegisterResource("Enemies/Demon_1_lvl", () => BuildDemon("Demon_1_lvl"));
         }
 
         /// <summary>Registers the scenes and starts the game with the given first scene.</summary>
@@ -24,6 +39,66 @@ namespace DorviNix.Play
         {
             Register();
             EngineHost.Start(firstScene, typeof(MainMenuCorruptionController).Assembly);
+        }
+
+        /// <summary>The main camera, then Galahad with his controls, HUD and sword socket.</summary>
+        public static GameObject BuildPlayer()
+        {
+            var camera = new GameObject("Main Camera", typeof(Camera), typeof(AudioListener), typeof(TopDownCameraController)) { tag = "MainCamera" };
+            camera.transform.position = new Vector3(0f, 9f, -8f);
+
+            var player = new GameObject("Галахад") { tag = "Player" };
+            player.AddComponent<CharacterController>().center = Vector3.up;
+            foreach (System.Type type in new[] { typeof(PlayerHealth), typeof(PlayerStamina), typeof(PlayerMovementCameraRelative), typeof(PlayerDash), typeof(PlayerAttackController), typeof(PlayerTargetingController), typeof(PlayerAnimationDriver), typeof(ElixirOfLightController), typeof(DorviNixHUD), typeof(AudioSource) })
+            {
+                player.AddComponent(type);
+            }
+
+            new GameObject("Galahad_Model", typeof(Animator)).transform.SetParent(player.transform, false);
+            var sword = new GameObject("Sword_Pos", typeof(SwordBladeTrailController));
+            sword.transform.SetParent(player.transform, false);
+            sword.transform.localPosition = new Vector3(0.35f, 1.1f, 0.2f);
+            return player;
+        }
+
+        private static void BuildVillage()
+        {
+            BuildPlayer();
+            var gate = new GameObject("Village_Gate_Flow");
+            var flow = gate.AddComponent<VillageGateFlowController>();
+            EngineHost.SetField(flow, "northLeftDoorHinge", BuildHinge("North_Gate_Left_Hinge", 14.4f));
+            EngineHost.SetField(flow, "northRightDoorHinge", BuildHinge("North_Gate_Right_Hinge", 17.6f));
+            EngineHost.SetField(flow, "southNextSceneName", Capital);
+        }
+
+        private static Transform BuildHinge(string name, float x)
+        {
+            var hinge = new GameObject(name);
+            hinge.transform.position = new Vector3(x, 0f, 33.6f);
+            return hinge.transform;
+        }
+
+        /// <summary>
+        /// A demon: a visual with an Animator and blank part renderers named as the splitter expects,
+        /// under a root with CharacterController, TargetableEnemy and DemonAIController.
+        /// </summary>
+        public static GameObject BuildDemon(string name)
+        {
+            var demon = new GameObject(name);
+            var visual = new GameObject("Visual", typeof(Animator));
+            visual.transform.SetParent(demon.transform, false);
+            foreach (string part in DemonParts)
+            {
+                GameObject mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                mesh.name = part;
+                mesh.transform.SetParent(visual.transform, false);
+                Object.DestroyImmediate(mesh.GetComponent<Collider>());
+            }
+
+            demon.AddComponent<CharacterController>().center = Vector3.up;
+            demon.AddComponent<TargetableEnemy>();
+            demon.AddComponent<DemonAIController>();
+            return demon;
         }
 
         /// <summary>The audio catalog with a silent placeholder clip of three seconds for every entry.</summary>

@@ -97,7 +97,6 @@ namespace DorviNix.Enemies
         private float bloodScale = 0.55f;
 
         private Animator animator;
-        private CharacterController characterController;
         private DemonAIController demonAI;
         private float currentHealth;
 
@@ -115,7 +114,6 @@ namespace DorviNix.Enemies
         {
             currentHealth = maxHealth;
             animator = GetComponentInChildren<Animator>();
-            characterController = GetComponent<CharacterController>();
             demonAI = GetComponent<DemonAIController>();
             if (visualRoot == null)
             {

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using DorviNix.Combat;
+using DorviNix.Dialogue;
 using DorviNix.Enemies;
 using DorviNix.World;
 using UnityEngine;
@@ -231,17 +232,13 @@ namespace DorviNix.Player
             slashRoutine = StartCoroutine(SlashRoutine(direction));
         }
 
-        /// <summary>
-        /// The opening and the story flows switch the player's movement off together with the
-        /// other controls, so a disabled movement also stops the skill.
-        /// </summary>
         private bool CanStart()
         {
             return IsReady
                    && slashRoutine == null
                    && Time.timeScale > 0f
-                   && (attackController == null || !attackController.IsAttacking)
-                   && (movement == null || movement.enabled);
+                   && !OpeningSceneDialogueController.IsOpeningSequenceRunning
+                   && (attackController == null || !attackController.IsAttacking);
         }
 
         /// <summary>

@@ -72,7 +72,14 @@ namespace UnityEngine
             GUI.matrix = Matrix4x4.identity;
         }
 
-        internal static void RecordLabel(string text) => labels.Add(text);
+        internal static void RecordLabel(string text)
+        {
+            // A label drawn fully transparent is not seen.
+            if (GUI.color.a > 0.01f)
+            {
+                labels.Add(text);
+            }
+        }
 
         internal static List<string> VisibleTexts()
         {
@@ -90,7 +97,13 @@ namespace UnityEngine
                 if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text))
                 {
                     Canvas canvas = text.GetComponentInParent<Canvas>();
-                    if (canvas != null && canvas.isActiveAndEnabled)
+                    float alpha = text.color.a;
+                    foreach (CanvasGroup group in text.GetComponentsInParent<CanvasGroup>())
+                    {
+                        alpha *= group.alpha;
+                    }
+
+                    if (canvas != null && canvas.isActiveAndEnabled && alpha > 0.01f)
                     {
                         texts.Add(text.text);
                     }
