@@ -222,7 +222,7 @@ namespace DorviNix.Audio
             }
         }
 
-        private static bool IsMenuScene(string sceneName)
+        internal static bool IsMenuScene(string sceneName)
         {
             // Matches any name containing "Menu" or its Cyrillic form; the exact check is covered
             // by the Contains check.

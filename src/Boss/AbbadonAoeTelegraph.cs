@@ -1,3 +1,4 @@
+using DorviNix.World;
 using UnityEngine;
 
 namespace DorviNix.Boss
@@ -54,7 +55,7 @@ namespace DorviNix.Boss
             // The marker is only a look, so the collider added by CreatePrimitive is removed.
             Destroy(disc.GetComponent<Collider>());
             var renderer = disc.GetComponent<Renderer>();
-            renderer.sharedMaterial = CreateMaterial("Abbadon_AoE_" + discName + "_Runtime", baseColor, emissionColor);
+            renderer.sharedMaterial = VillageDemonAltar.CreateMaterial("Abbadon_AoE_" + discName + "_Runtime", baseColor, emissionColor);
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
             return disc.transform;
@@ -65,35 +66,6 @@ namespace DorviNix.Boss
             // The unit cylinder is 1 wide and 2 tall, so x and z take the diameter and y half the
             // thickness.
             disc.localScale = new Vector3(discRadius * 2f, DiscThickness * 0.5f, discRadius * 2f);
-        }
-
-        private static Material CreateMaterial(string materialName, Color baseColor, Color emissionColor)
-        {
-            // Prefers the URP Lit shader and falls back to Standard for the built-in pipeline.
-            var shader = Shader.Find("Universal Render Pipeline/Lit");
-            if (shader == null)
-            {
-                shader = Shader.Find("Standard");
-            }
-
-            var material = new Material(shader) { name = materialName };
-            if (material.HasProperty("_BaseColor"))
-            {
-                material.SetColor("_BaseColor", baseColor);
-            }
-            else if (material.HasProperty("_Color"))
-            {
-                material.SetColor("_Color", baseColor);
-            }
-
-            // Emission above 1 on red gives an HDR glow that bloom can pick up.
-            if (material.HasProperty("_EmissionColor"))
-            {
-                material.EnableKeyword("_EMISSION");
-                material.SetColor("_EmissionColor", emissionColor);
-            }
-
-            return material;
         }
     }
 }

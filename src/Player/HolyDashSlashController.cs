@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using DorviNix.Audio;
 using DorviNix.Combat;
 using DorviNix.Dialogue;
 using DorviNix.Enemies;
@@ -103,48 +104,18 @@ namespace DorviNix.Player
 
         public static void TryCreateForScene(Scene scene)
         {
-            if (!scene.IsValid() || IsMenuScene(scene.name))
+            if (!scene.IsValid() || CapitalBossMusicController.IsMenuScene(scene.name))
             {
                 return;
             }
 
-            GameObject player = FindPlayer();
+            Transform player = VillageDemonQuestController.FindPlayer();
             if (player == null || player.GetComponent<HolyDashSlashController>() != null)
             {
                 return;
             }
 
-            player.AddComponent<HolyDashSlashController>();
-        }
-
-        /// <summary>
-        /// Same menu check as the background music: any name containing "Menu" or "Меню".
-        /// </summary>
-        private static bool IsMenuScene(string sceneName)
-        {
-            return sceneName == "MainMenu" || sceneName.Contains("Menu") || sceneName.Contains("Меню");
-        }
-
-        private static GameObject FindPlayer()
-        {
-            GameObject playerObject = null;
-            try
-            {
-                // FindWithTag throws UnityException when the "Player" tag is not defined; that
-                // case falls through to the name lookup.
-                playerObject = GameObject.FindWithTag("Player");
-            }
-            catch (UnityException)
-            {
-                playerObject = null;
-            }
-
-            if (playerObject == null)
-            {
-                playerObject = GameObject.Find("Галахад") ?? GameObject.Find("Galahad");
-            }
-
-            return playerObject;
+            player.gameObject.AddComponent<HolyDashSlashController>();
         }
 
         private void Awake()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DorviNix.Settings;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace DorviNix.UI
@@ -53,7 +52,7 @@ namespace DorviNix.UI
         /// </summary>
         private void Update()
         {
-            var pointerPosition = GetPointerPosition();
+            var pointerPosition = MainMenuCorruptionController.GetPointerPosition();
             ControlBinding hoveredControl = null;
             for (var i = 0; i < controls.Count; i++)
             {
@@ -66,12 +65,12 @@ namespace DorviNix.UI
                 }
             }
 
-            if (IsPrimaryPointerPressedThisFrame())
+            if (MainMenuCorruptionController.IsPrimaryPointerPressedThisFrame())
             {
                 pressedControl = hoveredControl;
             }
 
-            if (!IsPrimaryPointerReleasedThisFrame())
+            if (!MainMenuCorruptionController.IsPrimaryPointerReleasedThisFrame())
             {
                 return;
             }
@@ -215,36 +214,6 @@ namespace DorviNix.UI
             component.verticalOverflow = VerticalWrapMode.Truncate;
             component.raycastTarget = false;
             return component;
-        }
-
-        private static Vector2 GetPointerPosition()
-        {
-            if (Mouse.current != null)
-            {
-                return Mouse.current.position.ReadValue();
-            }
-
-            return Input.mousePosition;
-        }
-
-        private static bool IsPrimaryPointerPressedThisFrame()
-        {
-            if (Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame)
-            {
-                return true;
-            }
-
-            return Input.GetMouseButtonDown(0);
-        }
-
-        private static bool IsPrimaryPointerReleasedThisFrame()
-        {
-            if (Mouse.current != null && Mouse.current.leftButton.wasReleasedThisFrame)
-            {
-                return true;
-            }
-
-            return Input.GetMouseButtonUp(0);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using DorviNix.Audio;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -42,7 +43,7 @@ namespace DorviNix.UI
 
         private static void TryCreateForScene(Scene scene)
         {
-            if (IsMenuScene(scene.name) || FindFirstObjectByType<GameplayCursorController>() != null)
+            if (CapitalBossMusicController.IsMenuScene(scene.name) || FindFirstObjectByType<GameplayCursorController>() != null)
             {
                 return;
             }
@@ -69,18 +70,13 @@ namespace DorviNix.UI
 
         private static void ApplyCursorState()
         {
-            if (IsMenuScene(SceneManager.GetActiveScene().name))
+            if (CapitalBossMusicController.IsMenuScene(SceneManager.GetActiveScene().name))
             {
                 return;
             }
 
             Cursor.visible = dialogueCursorOverride;
             Cursor.lockState = dialogueCursorOverride ? CursorLockMode.None : CursorLockMode.Locked;
-        }
-
-        private static bool IsMenuScene(string sceneName)
-        {
-            return sceneName.Contains("Menu") || sceneName.Contains("Меню");
         }
     }
 }

@@ -993,7 +993,7 @@ namespace DorviNix.UI
         /// The new Input System mouse is preferred. The legacy Input API is used only when no Mouse
         /// device exists.
         /// </summary>
-        private static Vector2 GetPointerPosition()
+        internal static Vector2 GetPointerPosition()
         {
             if (Mouse.current != null)
             {
@@ -1003,7 +1003,7 @@ namespace DorviNix.UI
             return Input.mousePosition;
         }
 
-        private static bool IsPrimaryPointerPressedThisFrame()
+        internal static bool IsPrimaryPointerPressedThisFrame()
         {
             if (Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame)
             {
@@ -1013,7 +1013,7 @@ namespace DorviNix.UI
             return Input.GetMouseButtonDown(0);
         }
 
-        private static bool IsPrimaryPointerReleasedThisFrame()
+        internal static bool IsPrimaryPointerReleasedThisFrame()
         {
             if (Mouse.current != null && Mouse.current.leftButton.wasReleasedThisFrame)
             {

@@ -255,7 +255,7 @@ namespace DorviNix.World
             transform.localScale = new Vector3(1f, 0.62f, 1f);
         }
 
-        private static Material CreateMaterial(string materialName, Color baseColor, Color emissionColor)
+        internal static Material CreateMaterial(string materialName, Color baseColor, Color emissionColor)
         {
             // Prefers the URP Lit shader and falls back to Standard for the built-in pipeline.
             var shader = Shader.Find("Universal Render Pipeline/Lit");

@@ -295,7 +295,7 @@ namespace DorviNix.World
             disabledPlayerBehaviours.Clear();
         }
 
-        private static Transform FindPlayer()
+        internal static Transform FindPlayer()
         {
             GameObject playerObject = null;
             try
