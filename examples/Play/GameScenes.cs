@@ -101,7 +101,10 @@ namespace DorviNix.Play
             return demon;
         }
 
-        /// <summary>The audio catalog with a silent placeholder clip of three seconds for every entry.</summary>
+        /// <summary>
+        /// The audio catalog with a silent placeholder clip of three seconds for every entry; the two
+        /// music tracks last twelve, longer than the music's 5 s cross-fade.
+        /// </summary>
         private static Object CreateAudioCatalog()
         {
             var catalog = ScriptableObject.CreateInstance<DorviNixAudioCatalog>();
@@ -109,7 +112,7 @@ namespace DorviNix.Play
             {
                 if (field.FieldType == typeof(AudioClip))
                 {
-                    field.SetValue(catalog, AudioClip.Create(field.Name, 3 * 44100, 1, 44100, false));
+                    field.SetValue(catalog, AudioClip.Create(field.Name, (field.Name.StartsWith("backgroundMusic") ? 12 : 3) * 44100, 1, 44100, false));
                 }
             }
 

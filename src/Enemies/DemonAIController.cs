@@ -707,7 +707,7 @@ namespace DorviNix.Enemies
             }
 
             Vector3 toPartner = Vector3.ProjectOnPlane(socialPartner.position - transform.position, Vector3.up);
-            if (toPartner.magnitude <= socialTalkDistance)
+            if (toPartner.magnitude <= socialTalkDistance + wanderPointReachDistance)
             {
                 BeginSpeak(socialPartner);
                 return;

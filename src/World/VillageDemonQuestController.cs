@@ -226,10 +226,6 @@ namespace DorviNix.World
         {
             altarDialogueShown = true;
             altarDialogueRunning = true;
-            previousTimeScale = Time.timeScale;
-            // Pausing with timeScale 0 means the fades and line display must run on unscaled time
-            // to progress.
-            Time.timeScale = 0f;
             DisablePlayerControls();
 
             // The presenter is added only for this line and is torn down afterwards; OnDestroy
@@ -240,6 +236,12 @@ namespace DorviNix.World
             presenter.SetDialogueAlpha(0f);
             presenter.SetDialogueFrameVisible(true);
             yield return presenter.FadeDialogueTo(1f, 0.18f);
+            // Paused only after the fade-in: the blow that broke the altar starts its hit stop
+            // right after this coroutine's first step, and that hit stop gives time back as it ends.
+            // Pausing with timeScale 0 means the fades and line display must run on unscaled time
+            // to progress.
+            previousTimeScale = Time.timeScale;
+            Time.timeScale = 0f;
 
             yield return presenter.ShowLine(
                 DialogueSpeakerSide.Right,
