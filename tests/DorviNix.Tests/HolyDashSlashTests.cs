@@ -37,14 +37,6 @@ public class HolyDashSlashTests
         return player.GetComponent<HolyDashSlashController>();
     }
 
-    private static void ClickRight()
-    {
-        EngineHost.PressMouse(1);
-        EngineHost.Step();
-        EngineHost.ReleaseMouse(1);
-        EngineHost.Step();
-    }
-
     private static float Health(int index) => targets[index].NormalizedHealth;
 
     [Fact]
@@ -67,7 +59,7 @@ public class HolyDashSlashTests
         PlayerStamina stamina = player.GetComponent<PlayerStamina>();
         float startZ = player.transform.position.z;
 
-        ClickRight();
+        Player.Click(1);
         Assert.True(stamina.Current < stamina.Max);
         Assert.False(slash.IsReady);
         EngineHost.Run(1f);
@@ -91,7 +83,7 @@ public class HolyDashSlashTests
         PlayerStamina stamina = player.GetComponent<PlayerStamina>();
         PlayerAttackController attack = player.GetComponent<PlayerAttackController>();
 
-        ClickRight();
+        Player.Click(1);
         EngineHost.Run(0.25f);
         Assert.True(slash.BlocksNormalAttackInput);
         EngineHost.PressMouse(0);
@@ -103,14 +95,14 @@ public class HolyDashSlashTests
 
         float stamBefore = stamina.Current;
         float z = player.transform.position.z;
-        ClickRight();
+        Player.Click(1);
         EngineHost.Run(1f);
         Assert.Equal(z, player.transform.position.z, 3);
         Assert.True(stamina.Current >= stamBefore);
 
         EngineHost.Run(8f);
         stamina.Spend(stamina.Max - 10f);
-        ClickRight();
+        Player.Click(1);
         EngineHost.Run(1f);
         Assert.True(slash.IsReady);
         Assert.Equal(z, player.transform.position.z, 3);
@@ -127,7 +119,7 @@ public class HolyDashSlashTests
         altarObject.transform.position = new Vector3(-0.5f, 0f, 5f);
         VillageDemonAltar altar = altarObject.AddComponent<VillageDemonAltar>();
 
-        ClickRight();
+        Player.Click(1);
         EngineHost.Run(1f);
 
         // One 60-damage cut from 100, clamped above the finisher threshold of 20.
@@ -143,7 +135,7 @@ public class HolyDashSlashTests
     public void DisablingMidDashStopsMotionEffectsAndBlocking()
     {
         HolyDashSlashController slash = StartScene("HolyDashField");
-        ClickRight();
+        Player.Click(1);
         EngineHost.Run(0.3f);
         float z = player.transform.position.z;
         Assert.True(z > 0.1f);

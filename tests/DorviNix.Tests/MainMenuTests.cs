@@ -31,14 +31,7 @@ public class MainMenuTests
         EngineHost.Step();
     }
 
-    private static void Click(Vector2 point)
-    {
-        EngineHost.MoveMouse(point.x, point.y);
-        EngineHost.PressMouse(0);
-        EngineHost.Step();
-        EngineHost.ReleaseMouse(0);
-        EngineHost.Step();
-    }
+    private static void Click(Vector2 point) => Player.Click(point.x, point.y);
 
     [Fact]
     public void MenuShowsTitleAndFourButtons()

@@ -23,6 +23,12 @@ internal static class Player
     public static void Click(float x, float y, int button = 0)
     {
         EngineHost.MoveMouse(x, y);
+        Click(button);
+    }
+
+    /// <summary>A click where the mouse already is, which leaves the camera as it is.</summary>
+    public static void Click(int button = 0)
+    {
         EngineHost.PressMouse(button);
         EngineHost.Step();
         EngineHost.ReleaseMouse(button);

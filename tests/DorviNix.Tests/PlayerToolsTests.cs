@@ -38,22 +38,6 @@ public class PlayerToolsTests
         return demon.GetComponent<TargetableEnemy>();
     }
 
-    private static void Press(Key key)
-    {
-        EngineHost.PressKey(key);
-        EngineHost.Step();
-        EngineHost.ReleaseKey(key);
-        EngineHost.Step();
-    }
-
-    private static void Click()
-    {
-        EngineHost.PressMouse(0);
-        EngineHost.Step();
-        EngineHost.ReleaseMouse(0);
-        EngineHost.Step();
-    }
-
     private static void RunUntil(Func<bool> done, float seconds)
     {
         for (float t = 0f; t < seconds && !done(); t += 1f / 60f)
@@ -74,14 +58,14 @@ public class PlayerToolsTests
         float hurt = health.Current;
         Assert.DoesNotContain("12", EngineHost.ScreenTexts());
 
-        Press(Key.Q);
+        Player.Press(Key.Q);
         Assert.True(health.Current > hurt);
         Assert.Contains("12", EngineHost.ScreenTexts());
 
         float healed = health.Current;
         RunUntil(() => health.Current < healed, 5f);
         hurt = health.Current;
-        Press(Key.Q);
+        Player.Press(Key.Q);
         Assert.Equal(hurt, health.Current);
     }
 
@@ -92,7 +76,7 @@ public class PlayerToolsTests
         var health = player.GetComponent<PlayerHealth>();
         var elixir = player.GetComponent<ElixirOfLightController>();
         health.Damage(80f);
-        Press(Key.Q);
+        Player.Press(Key.Q);
         Assert.Equal(65f, health.Current);
         Assert.False(elixir.IsReady);
         Assert.InRange(elixir.CooldownNormalized, 0.99f, 1f);
@@ -100,13 +84,13 @@ public class PlayerToolsTests
         EngineHost.Run(6f);
         Assert.InRange(elixir.CooldownRemaining, 5.9f, 6f);
         Assert.InRange(elixir.CooldownNormalized, 0.49f, 0.5f);
-        Press(Key.Q);
+        Player.Press(Key.Q);
         Assert.Equal(65f, health.Current);
 
         EngineHost.Run(6f);
         Assert.True(elixir.IsReady);
         Assert.Equal(0f, elixir.CooldownNormalized);
-        Press(Key.Q);
+        Player.Press(Key.Q);
         Assert.Equal(100f, health.Current);
     }
 
@@ -116,7 +100,7 @@ public class PlayerToolsTests
         StartScene();
         var trail = player.GetComponentInChildren<TrailRenderer>();
         Assert.False(trail.emitting);
-        Click();
+        Player.Click();
         EngineHost.Run(0.6f);
         Assert.True(trail.emitting);
         EngineHost.Run(1f);
@@ -137,7 +121,7 @@ public class PlayerToolsTests
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
 
         EngineHost.MoveMouse(1880f, 1040f);
-        Click();
+        Player.Click();
         EngineHost.Run(1f);
         Assert.DoesNotContain("Встать", EngineHost.ScreenTexts());
         Assert.False(Cursor.visible);
@@ -152,14 +136,14 @@ public class PlayerToolsTests
         Assert.DoesNotContain("F - Добить", EngineHost.ScreenTexts());
         for (int i = 0; i < 3; i++)
         {
-            Click();
+            Player.Click();
             EngineHost.Run(1.4f);
         }
 
         Assert.True(demon.IsWaitingForExecution);
         Assert.Contains("F - Добить", EngineHost.ScreenTexts());
 
-        Press(Key.F);
+        Player.Press(Key.F);
         EngineHost.Run(1.5f);
         Assert.True(demon == null || !demon.IsAlive);
         Assert.DoesNotContain("F - Добить", EngineHost.ScreenTexts());
@@ -198,7 +182,7 @@ public class PlayerToolsTests
 
         demon.ReceiveAreaDamage(100f, null, true);
         UnityEngine.Random.InitState(seed);
-        Press(Key.F);
+        Player.Press(Key.F);
         Vector3 between = demon.transform.position - player.transform.position;
         return (float)Math.Round(new Vector2(between.x, between.z).magnitude, 2);
     }
