@@ -39,7 +39,7 @@ namespace DorviNix.Player
         private void Update()
         {
             var keyboard = Keyboard.current;
-            if (keyboard == null || !keyboard[Key.Q].wasPressedThisFrame || !IsReady || playerHealth == null)
+            if (keyboard == null || !keyboard.qKey.wasPressedThisFrame || !IsReady || playerHealth == null)
             {
                 return;
             }

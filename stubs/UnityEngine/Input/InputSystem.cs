@@ -36,6 +36,7 @@ namespace UnityEngine.InputSystem
         public KeyControl dKey => this[Key.D];
         public KeyControl eKey => this[Key.E];
         public KeyControl fKey => this[Key.F];
+        public KeyControl qKey => this[Key.Q];
         public KeyControl sKey => this[Key.S];
         public KeyControl wKey => this[Key.W];
         public KeyControl digit1Key => this[Key.Digit1];
