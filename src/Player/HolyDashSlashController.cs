@@ -136,7 +136,7 @@ namespace DorviNix.Player
 
             if (swordSocket == null)
             {
-                swordSocket = FindDeepChild(transform, "Sword_Pos") ?? FindDeepChild(transform, "Sword_Model");
+                swordSocket = PlayerAttackController.FindDeepChild(transform, "Sword_Pos") ?? PlayerAttackController.FindDeepChild(transform, "Sword_Model");
             }
 
             slashAttack = AttackDefinition.Create(
@@ -320,25 +320,6 @@ namespace DorviNix.Player
 
             hitStopRequested = true;
             HitStopController.Request(hitStopDuration);
-        }
-
-        private static Transform FindDeepChild(Transform root, string childName)
-        {
-            if (root.name == childName)
-            {
-                return root;
-            }
-
-            for (int i = 0; i < root.childCount; i++)
-            {
-                Transform found = FindDeepChild(root.GetChild(i), childName);
-                if (found != null)
-                {
-                    return found;
-                }
-            }
-
-            return null;
         }
     }
 }

@@ -1524,7 +1524,7 @@ namespace DorviNix.Player
             return animator.GetBoneTransform(bone);
         }
 
-        private static Transform FindDeepChild(Transform root, string childName)
+        internal static Transform FindDeepChild(Transform root, string childName)
         {
             if (root == null || string.IsNullOrWhiteSpace(childName))
             {
