@@ -4,6 +4,7 @@ using System.Linq;
 using DorviNix;
 using DorviNix.Combat;
 using DorviNix.Enemies;
+using DorviNix.Play;
 using DorviNix.Player;
 using DorviNix.World;
 using UnityEngine;
@@ -12,35 +13,27 @@ using Xunit;
 
 public class EnemyCombatTests : IDisposable
 {
-    private static readonly string[] Parts = new[] { "Left", "Right" }.SelectMany(side => new[] { "Body", "DownBody", "Hand", "Head", "UpBody" }.Select(part => side + part)).ToArray();
     private readonly List<(KillCreditOwner Owner, GameObject Victim)> kills = new List<(KillCreditOwner, GameObject)>();
     private Transform player;
 
-    /// <summary>A demon as the "Enemies/Demon_1_lvl" resource would be: a visual (Animator, part
-    /// renderers or CC_Base bones) under a root with CharacterController, TargetableEnemy, DemonAIController.</summary>
+    /// <summary>The start's demon (GameScenes.BuildDemon), optionally without its part renderers
+    /// or with CC_Base bones, its AI on or off.</summary>
     public static GameObject BuildDemon(string name, Vector3 position, bool parts = true, bool bones = false, bool ai = true)
     {
-        var demon = new GameObject(name);
+        GameObject demon = GameScenes.BuildDemon(name);
         demon.transform.position = position;
-        var visual = new GameObject("Visual", typeof(Animator));
-        visual.transform.SetParent(demon.transform, false);
-        foreach (string part in parts ? Parts : new string[0])
+        Transform parent = demon.transform.GetChild(0);
+        foreach (Renderer part in parts ? new Renderer[0] : parent.GetComponentsInChildren<Renderer>())
         {
-            GameObject mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            mesh.name = part;
-            mesh.transform.SetParent(visual.transform, false);
-            UnityEngine.Object.DestroyImmediate(mesh.GetComponent<Collider>());
+            UnityEngine.Object.DestroyImmediate(part.gameObject);
         }
 
-        Transform parent = visual.transform;
         foreach (string bone in bones ? new[] { "CC_Base_Hip", "CC_Base_Waist", "CC_Base_Spine01" } : new string[0])
         {
             parent = new GameObject(bone) { transform = { parent = parent, localPosition = Vector3.up * 0.4f } }.transform;
         }
 
-        demon.AddComponent<CharacterController>().center = Vector3.up;
-        demon.AddComponent<TargetableEnemy>();
-        EngineHost.SetField(demon.AddComponent<DemonAIController>(), "activeInPrototype", ai);
+        EngineHost.SetField(demon.GetComponent<DemonAIController>(), "activeInPrototype", ai);
         return demon;
     }
 
