@@ -1,4 +1,5 @@
 using System.Collections;
+using DorviNix.Settings;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -24,6 +25,12 @@ namespace DorviNix.Audio
         private AudioSource sourceA;
         private AudioSource sourceB;
         private Coroutine playlistRoutine;
+
+        /// <summary>
+        /// The track volume scaled by the music setting; DorviNixGameSettings leaves these sources
+        /// to this controller.
+        /// </summary>
+        private float ScaledMusicVolume => musicVolume * DorviNixGameSettings.MusicVolume01;
 
         /// <summary>
         /// Clears static state on play start so it does not leak between runs when domain reload is
@@ -172,7 +179,7 @@ namespace DorviNix.Audio
                 if (!currentSource.isPlaying)
                 {
                     currentSource.clip = current;
-                    currentSource.volume = musicVolume;
+                    currentSource.volume = ScaledMusicVolume;
                     currentSource.Play();
                 }
 
@@ -202,14 +209,14 @@ namespace DorviNix.Audio
             {
                 elapsed += Time.unscaledDeltaTime;
                 float t = Mathf.Clamp01(elapsed / safeDuration);
-                from.volume = Mathf.Lerp(musicVolume, 0f, t);
-                to.volume = Mathf.Lerp(0f, musicVolume, t);
+                from.volume = Mathf.Lerp(ScaledMusicVolume, 0f, t);
+                to.volume = Mathf.Lerp(0f, ScaledMusicVolume, t);
                 yield return null;
             }
 
             // Final values are set exactly because the loop may stop with t just below 1.
             from.volume = 0f;
-            to.volume = musicVolume;
+            to.volume = ScaledMusicVolume;
         }
 
         private static IEnumerator WaitRealtime(float duration)

@@ -1,3 +1,4 @@
+using DorviNix.Settings;
 using UnityEngine;
 
 namespace DorviNix.Audio
@@ -117,7 +118,7 @@ namespace DorviNix.Audio
 
             var source = host.AddComponent<AudioSource>();
             source.clip = clip;
-            source.volume = Mathf.Clamp01(volume);
+            source.volume = Mathf.Clamp01(volume) * DorviNixGameSettings.EffectsVolume01;
             source.spatialBlend = Mathf.Clamp01(spatialBlend);
             // Linear rolloff is full volume within 2.5 units and silent beyond 18.
             source.rolloffMode = AudioRolloffMode.Linear;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DorviNix.Audio;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -279,7 +280,8 @@ namespace DorviNix.Settings
             for (int i = 0; i < allSources.Length; i++)
             {
                 AudioSource source = allSources[i];
-                if (source == null)
+                // The music player scales its own sources by the music setting at every fade.
+                if (source == null || source.GetComponentInParent<CapitalBossMusicController>() != null)
                 {
                     continue;
                 }

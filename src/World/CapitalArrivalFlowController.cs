@@ -4,6 +4,7 @@ using DorviNix.Combat;
 using DorviNix.Dialogue;
 using DorviNix.Enemies;
 using DorviNix.Player;
+using DorviNix.Settings;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -242,6 +243,8 @@ namespace DorviNix.World
             boss.AddComponent<TargetableEnemy>();
             AudioSource audioSource = boss.AddComponent<AudioSource>();
             audioSource.spatialBlend = 0.85f;
+            // Added after the scene load's settings pass, so the effects setting is applied here.
+            audioSource.volume = DorviNixGameSettings.EffectsVolume01;
             return boss;
         }
 

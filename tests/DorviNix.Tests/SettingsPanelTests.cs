@@ -123,7 +123,7 @@ public class SettingsPanelTests
 
     private static int Count(string text) => EngineHost.ScreenTexts().Count(t => t == text);
 
-    private static void Click(string path, string releasePath = null)
+    internal static void Click(string path, string releasePath = null)
     {
         Vector2 press = CentreOf(path);
         Vector2 release = releasePath == null ? press : CentreOf(releasePath);
