@@ -174,7 +174,7 @@ public class MainMenuTests
         GameObject host = GameObject.Find("SFX_DemonDeath");
         AudioSource source = host.GetComponent<AudioSource>();
         Assert.True(source.isPlaying);
-        Assert.Equal(1f, source.volume);
+        Assert.Equal(0.5f, source.volume); // clamped to 1, times the default effects setting
         Assert.Equal(new Vector3(4f, 0f, 2f), host.transform.position);
         EngineHost.Run(3.1f);
         Assert.True(host != null);
