@@ -82,16 +82,21 @@ namespace DorviNix.Player
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetStaticState()
         {
+            SceneManager.sceneLoaded -= HandleSceneLoaded;
             bootstrap = null;
         }
 
         /// <summary>
-        /// The bootstrap outlives scene loads and adds the skill to the player of every gameplay
-        /// scene four times a second.
+        /// The skill is added to the player on every scene load, so a dialogue that locks the
+        /// controls finds it; the bootstrap outlives scene loads and also probes four times a second.
         /// </summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void CreateBootstrap()
         {
+            // Unsubscribing first keeps the handler from being added twice.
+            SceneManager.sceneLoaded -= HandleSceneLoaded;
+            SceneManager.sceneLoaded += HandleSceneLoaded;
+            TryCreateForScene(SceneManager.GetActiveScene());
             if (bootstrap != null)
             {
                 return;
@@ -100,6 +105,11 @@ namespace DorviNix.Player
             GameObject bootstrapObject = new GameObject("HolyDashSlashRuntimeBootstrap");
             DontDestroyOnLoad(bootstrapObject);
             bootstrap = bootstrapObject.AddComponent<HolyDashSlashRuntimeBootstrap>();
+        }
+
+        private static void HandleSceneLoaded(Scene scene, LoadSceneMode mode)
+        {
+            TryCreateForScene(scene);
         }
 
         public static void TryCreateForScene(Scene scene)

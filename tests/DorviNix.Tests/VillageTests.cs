@@ -250,7 +250,7 @@ public class VillageTests : IDisposable
     }
 
     [Fact]
-    public void AtTheSouthGateERunsToTownAtMorningAndLoadsTheCapital()
+    public void AtTheSouthGateERunsToTownAtMorningAndLoadsTheCapitalWhereTheKingsLinesLockTheDashSlash()
     {
         var southGate = new Vector3(-8f, 0f, -24f);
         StartVillage(enter: false);
@@ -270,5 +270,26 @@ public class VillageTests : IDisposable
         RunUntil(() => Shows("Вы побежали к городу, наступило утро"), 2f);
         Assert.Equal(GameScenes.Village, SceneManager.GetActiveScene().name);
         RunUntil(() => SceneManager.GetActiveScene().name == GameScenes.Capital, 3f);
+
+        // Issue 10: a right click during the King's arrival line neither moves Galahad nor spends stamina.
+        const string line = "У фонтана разверзлась печать. Срази Аббадона, Галахад.";
+        var stamina = Hero.GetComponent<PlayerStamina>();
+        RunUntil(() => Shows(line), 5f);
+        Vector3 start = Hero.position;
+        Player.Click(SkipX, SkipY, 1);
+        EngineHost.Run(0.8f);
+        Assert.Equal(start, Hero.position);
+        Assert.Equal(stamina.Max, stamina.Current);
+        foreach (string next in new[] { "Я покончу с этим здесь.", null })
+        {
+            Player.Press(Key.Space);
+            RunUntil(() => next == null ? !Shows("Галахад") : Shows(next), 5f);
+            EngineHost.Run(0.3f);
+        }
+
+        Player.Click(SkipX, SkipY, 1);
+        EngineHost.Run(0.8f);
+        Assert.True(stamina.Current < stamina.Max);
+        Assert.Equal(6f, Vector3.Distance(start, Hero.position), 1);
     }
 }
