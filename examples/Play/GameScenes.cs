@@ -69,6 +69,17 @@ namespace DorviNix.Play
             EngineHost.SetField(flow, "northLeftDoorHinge", BuildHinge("North_Gate_Left_Hinge", 14.4f));
             EngineHost.SetField(flow, "northRightDoorHinge", BuildHinge("North_Gate_Right_Hinge", 17.6f));
             EngineHost.SetField(flow, "southNextSceneName", Capital);
+
+            // Street lanterns along the village, with shadows, the last one unlit.
+            for (int i = 0; i < 6; i++)
+            {
+                var lantern = new GameObject($"Street_Lantern_{i + 1:00}").AddComponent<Light>();
+                lantern.transform.position = new Vector3(i % 2 == 0 ? -3f : 9f, 2.6f, -20f + i * 9f);
+                lantern.intensity = 1f + i * 0.2f;
+                lantern.range = 4f + i;
+                lantern.shadows = LightShadows.Soft;
+                lantern.enabled = i < 5;
+            }
         }
 
         private static Transform BuildHinge(string name, float x)
@@ -79,14 +90,16 @@ namespace DorviNix.Play
         }
 
         /// <summary>
-        /// A demon: a visual with an Animator and blank part renderers named as the splitter expects,
-        /// under a root with CharacterController, TargetableEnemy and DemonAIController.
+        /// A demon: a visual with an Animator (its controller's "Dodge" trigger) and blank part
+        /// renderers named as the splitter expects, under a root with CharacterController,
+        /// TargetableEnemy, DemonAIController and DemonEyeEnergyVfx.
         /// </summary>
         public static GameObject BuildDemon(string name)
         {
             var demon = new GameObject(name);
             var visual = new GameObject("Visual", typeof(Animator));
             visual.transform.SetParent(demon.transform, false);
+            EngineHost.AddAnimatorParameter(visual.GetComponent<Animator>(), "Dodge", AnimatorControllerParameterType.Trigger);
             foreach (string part in DemonParts)
             {
                 GameObject mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -98,6 +111,7 @@ namespace DorviNix.Play
             demon.AddComponent<CharacterController>().center = Vector3.up;
             demon.AddComponent<TargetableEnemy>();
             demon.AddComponent<DemonAIController>();
+            demon.AddComponent<DemonEyeEnergyVfx>();
             return demon;
         }
 

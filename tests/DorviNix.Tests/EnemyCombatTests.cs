@@ -100,19 +100,13 @@ public class EnemyCombatTests : IDisposable
         Start(() => BuildDemon("Демон", new Vector3(0f, 0f, 1.1f), ai: false));
         var enemy = Find<TargetableEnemy>("Демон");
         var animator = enemy.GetComponentInChildren<Animator>();
-        foreach (string trigger in new[] { "Dodge", "Hit_Normal_01" })
-        {
-            animator.SetTrigger(trigger);
-            animator.ResetTrigger(trigger);
-        }
-
         Swing();
         Assert.Equal(0.66f, enemy.NormalizedHealth, 3);
         Assert.True(animator.GetBool("Dodge"));
         Swing(4);
         Assert.True(enemy.IsAlive && enemy.IsWaitingForExecution && enemy.CanBeFinished);
         Assert.Equal(0.2f, enemy.NormalizedHealth, 3);
-        Assert.True(animator.GetBool("Hit_Normal_01"));
+        Assert.False(animator.GetBool("Dodge")); // the flinch cancels the dodge
         Assert.Contains("F - Добить", EngineHost.ScreenTexts());
         Assert.Empty(kills);
         AssertNoErrors();
@@ -129,7 +123,7 @@ public class EnemyCombatTests : IDisposable
         Assert.Equal(new[] { (KillCreditOwner.Галахад, enemy.gameObject) }, kills);
         Assert.Single(Pieces(), "Demon_DiagonalUpperPreparedHalf");
         Assert.Single(Pieces(), "Demon_DiagonalLowerPreparedHalf");
-        Assert.All(enemy.GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
+        Assert.All(enemy.transform.GetChild(0).GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
         AssertNoErrors();
     }
 

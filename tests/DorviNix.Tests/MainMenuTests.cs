@@ -125,32 +125,6 @@ public class MainMenuTests
     }
 
     [Fact]
-    public void SceneLoadRaisesLanternsAndKeepsFourShadowLights()
-    {
-        Light lantern = null;
-        var lights = new List<Light>();
-        EngineHost.RegisterScene("Lights", () =>
-        {
-            lantern = new GameObject("Lantern_01").AddComponent<Light>();
-            lantern.intensity = 1f;
-            lantern.range = 2f;
-            for (int i = 1; i <= 6; i++)
-            {
-                Light light = new GameObject("Point " + i).AddComponent<Light>();
-                light.intensity = i;
-                light.range = 1f;
-                light.shadows = LightShadows.Soft;
-                lights.Add(light);
-            }
-        });
-        EngineHost.Start("Lights", typeof(RuntimeHierarchy).Assembly);
-
-        Assert.Equal(3.25f, lantern.intensity);
-        Assert.Equal(9.5f, lantern.range);
-        Assert.Equal(new[] { false, false, true, true, true, true }, lights.Select(l => l.shadows != LightShadows.None));
-    }
-
-    [Fact]
     public void RuntimeRootIsReusedAndBlankNamesFallBack()
     {
         EngineHost.RegisterScene("Empty", () => { });

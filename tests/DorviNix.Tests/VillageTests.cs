@@ -219,6 +219,38 @@ public class VillageTests : IDisposable
     }
 
     [Fact]
+    public void TheVillagesLoadLightsItsLanternsWarmAndKeepsFourShadowLights()
+    {
+        GameScenes.Start(GameScenes.Village);
+        Light[] lights = Object.FindObjectsByType<Light>(FindObjectsSortMode.None);
+        Light[] lanterns = lights.Where(l => l.name.StartsWith("Street_Lantern")).ToArray();
+        Assert.Equal(6, lanterns.Length);
+        Assert.All(lanterns, l => Assert.True(l.enabled && l.intensity >= 3.25f && l.range >= 9.5f && l.color.r > l.color.b && l.renderMode == LightRenderMode.ForcePixel));
+        Assert.Equal(4, lights.Count(l => l.type != LightType.Directional && l.shadows != LightShadows.None));
+    }
+
+    /// <summary>Issue 11: the start's demon glows from both eyes and dodges back from a first hit.</summary>
+    [Fact]
+    public void AltarDemonsGlowFromBothEyesAndAFreshOneDodgesBackFromAHit()
+    {
+        StartVillage(enter: true);
+        List<TargetableEnemy> demons = LiveDemons();
+        Assert.All(demons, d => Assert.All(new[] { "VFX_Левый_Глаз", "VFX_Правый_Глаз" }, eye =>
+        {
+            Transform glow = Assert.Single(d.GetComponentsInChildren<Transform>(), t => t.name == eye);
+            Assert.True(glow.GetComponent<Light>().enabled && glow.GetComponent<ParticleSystem>().isPlaying);
+        }));
+
+        TargetableEnemy demon = demons[0];
+        EngineHost.SetField(demon.GetComponent<DemonAIController>(), "activeInPrototype", false);
+        Teleport(demon, new Vector3(16f, 0f, 18f));
+        Teleport(Hero, new Vector3(16f, 0f, 19.3f));
+        Swing();
+        Assert.True(demon.GetComponentInChildren<Animator>().GetBool("Dodge"));
+        Assert.True(Vector3.Distance(demon.transform.position, Hero.position) > 1.5f); // from 1.3
+    }
+
+    [Fact]
     public void BreakingBothAltarsPausesTheGameForTheKingsLineAndPlayGoesOnAfterIt()
     {
         const string line = "Отлично! Алтари люд... Демонов разрушены! Быстрее спеши в столицу!";
