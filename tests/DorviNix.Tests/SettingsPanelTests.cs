@@ -31,18 +31,6 @@ public class SettingsPanelTests
     }
 
     [Fact]
-    public void MusicAndInvertChangesAreShown()
-    {
-        Click("Настройки");
-        Click("Громкость музыки/+");
-        Click("Инверсия камеры Y/Переключить");
-        Assert.Equal(0.6f, DorviNixGameSettings.MusicVolume01, 3);
-        Assert.True(DorviNixGameSettings.InvertCameraY);
-        Assert.Contains("60%", EngineHost.ScreenTexts());
-        Assert.Equal(2, Count("Вкл")); // invert Y and fullscreen
-    }
-
-    [Fact]
     public void CloseControlAndEscapeBringTheMenuBack()
     {
         Click("Настройки");
@@ -60,11 +48,15 @@ public class SettingsPanelTests
     }
 
     [Fact]
-    public void ChangedValuesSurviveARestart()
+    public void MusicAndInvertChangesAreShownAndSurviveARestart()
     {
         Click("Настройки");
         Click("Громкость музыки/+");
         Click("Инверсия камеры Y/Переключить");
+        Assert.Equal(0.6f, DorviNixGameSettings.MusicVolume01, 3);
+        Assert.True(DorviNixGameSettings.InvertCameraY);
+        Assert.Contains("60%", EngineHost.ScreenTexts());
+        Assert.Equal(2, Count("Вкл")); // invert Y and fullscreen
         EngineHost.Start(GameScenes.MainMenu, typeof(DorviNixSettingsPanel).Assembly);
         EngineHost.Step();
         Click("Настройки");

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: gradients and animation curves (keys kept, linear evaluation).
+// Stand-in for the Unity engine: gradients and animation curves (keys kept).
 namespace UnityEngine
 {
     public struct GradientColorKey
@@ -35,32 +35,6 @@ namespace UnityEngine
             this.colorKeys = (GradientColorKey[])colorKeys.Clone();
             this.alphaKeys = (GradientAlphaKey[])alphaKeys.Clone();
         }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            for (int i = 0; i < colorKeys.Length; i++)
-            {
-                if (i == 0 || colorKeys[i - 1].time < time)
-                {
-                    c = i == 0 || colorKeys[i].time <= time ? colorKeys[i].color
-                        : Color.Lerp(colorKeys[i - 1].color, colorKeys[i].color, (time - colorKeys[i - 1].time) / (colorKeys[i].time - colorKeys[i - 1].time));
-                }
-            }
-
-            float a = 1f;
-            for (int i = 0; i < alphaKeys.Length; i++)
-            {
-                if (i == 0 || alphaKeys[i - 1].time < time)
-                {
-                    a = i == 0 || alphaKeys[i].time <= time ? alphaKeys[i].alpha
-                        : Mathf.Lerp(alphaKeys[i - 1].alpha, alphaKeys[i].alpha, (time - alphaKeys[i - 1].time) / (alphaKeys[i].time - alphaKeys[i - 1].time));
-                }
-            }
-
-            c.a = a;
-            return c;
-        }
     }
 
     public struct Keyframe
@@ -80,21 +54,5 @@ namespace UnityEngine
         private readonly Keyframe[] keys;
 
         public AnimationCurve(params Keyframe[] keys) => this.keys = keys == null ? new Keyframe[0] : (Keyframe[])keys.Clone();
-
-        // Linear between keys, held flat before the first key and after the last.
-        public float Evaluate(float time)
-        {
-            float value = 0f;
-            for (int i = 0; i < keys.Length; i++)
-            {
-                if (i == 0 || keys[i - 1].time < time)
-                {
-                    value = i == 0 || keys[i].time <= time ? keys[i].value
-                        : Mathf.Lerp(keys[i - 1].value, keys[i].value, (time - keys[i - 1].time) / (keys[i].time - keys[i - 1].time));
-                }
-            }
-
-            return value;
-        }
     }
 }
