@@ -236,11 +236,17 @@ namespace DorviNix.Enemies
                     visualRoot, transform, GetSplitMode(attack.AttackKind), TargetPosition, new Vector3(0.75f, targetHeight * 1.6f, 0.6f),
                     Vector3.zero, attacker, partLifetime, deathImpulse, deathUpImpulse, bloodBleedingPrefab, bloodPuddlePrefab, bloodScale))
             {
-                // The copies now stand in for the body, so the intact one is hidden and stops
-                // blocking.
+                // The copies now stand in for the body, so the intact one is hidden, its eye glow
+                // goes out and it stops blocking.
                 foreach (var bodyRenderer in visualRoot.GetComponentsInChildren<Renderer>())
                 {
                     bodyRenderer.enabled = false;
+                }
+
+                foreach (var eyeLight in GetComponentsInChildren<Light>())
+                {
+                    // Each eye effect holds its particles and its light on one object.
+                    eyeLight.gameObject.SetActive(false);
                 }
 
                 foreach (var bodyCollider in GetComponentsInChildren<Collider>())

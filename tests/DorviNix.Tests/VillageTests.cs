@@ -213,6 +213,7 @@ public class VillageTests : IDisposable
             EngineHost.Run(1.5f);
             Assert.Equal(kill, quest.DemonKills);
             Assert.True(GameObject.Find("Runtime_DismemberedParts").transform.childCount > 0);
+            Assert.Equal(2, demon.GetComponentsInChildren<ParticleSystem>(true).Count(p => p.GetComponent<Light>() != null && !p.gameObject.activeInHierarchy)); // the eye glow is out
         }
 
         Assert.True(Shows("убить 5 демонов 5/5"));
