@@ -122,9 +122,10 @@ namespace DorviNix.Boss
             // horizontal motion.
             while (elapsed < warningDuration)
             {
-                // If the boss dies mid-warning the marker is removed and no damage is dealt; the
-                // cooldown is left unchanged.
-                if (targetableEnemy == null || !targetableEnemy.IsAlive)
+                // If the boss dies or can be finished, or the player dies, mid-warning the marker
+                // is removed and no damage is dealt; the cooldown is left unchanged. Update then
+                // idles the boss alone.
+                if (targetableEnemy == null || !targetableEnemy.IsAlive || targetableEnemy.CanBeFinished || targetHealth == null || targetHealth.IsDead)
                 {
                     if (telegraph != null)
                     {

@@ -165,8 +165,9 @@ namespace DorviNix.Combat
         }
 
         /// <summary>
-        /// Casts down from 3 units above the origin over 30 units and takes the lowest acceptable
-        /// hit, so a blade or ledge above the floor does not catch the puddle.
+        /// Casts down from 3 units above the origin over 30 units and takes the acceptable hit
+        /// nearest in height to the origin, so neither a blade or ledge above the floor nor a
+        /// lower floor under a raised one catches the puddle.
         /// </summary>
         private static GroundSample GetGroundSample(Vector3 origin)
         {
@@ -182,7 +183,7 @@ namespace DorviNix.Combat
             {
                 var found = false;
                 var bestHit = default(RaycastHit);
-                var bestHeight = float.PositiveInfinity;
+                var bestHeightGap = float.PositiveInfinity;
                 for (var i = 0; i < hitCount; i++)
                 {
                     var hit = GroundHitBuffer[i];
@@ -193,11 +194,11 @@ namespace DorviNix.Combat
                         continue;
                     }
 
-                    if (!found || hit.point.y < bestHeight)
+                    if (!found || Mathf.Abs(hit.point.y - origin.y) < bestHeightGap)
                     {
                         found = true;
                         bestHit = hit;
-                        bestHeight = hit.point.y;
+                        bestHeightGap = Mathf.Abs(hit.point.y - origin.y);
                     }
                 }
 
@@ -366,10 +367,10 @@ namespace DorviNix.Combat
             PrepareForConfiguration(bleed);
 
             var main = bleed.main;
-            // Looping emission for the requested duration; the object is destroyed 1.2 s after,
+            // Emission runs once for the requested duration; the object is destroyed 1.2 s after,
             // longer than the 0.95 s max particle lifetime, so the last drops finish falling.
             main.duration = Mathf.Max(0.5f, duration);
-            main.loop = true;
+            main.loop = false;
             main.playOnAwake = false;
             main.startLifetime = new ParticleSystem.MinMaxCurve(0.45f, 0.95f);
             // Speed and size scale linearly with scale and are not clamped, unlike the burst, so

@@ -72,6 +72,17 @@ namespace DorviNix.Combat
             previousFixedDeltaTime = Time.fixedDeltaTime;
         }
 
+        private void OnDestroy()
+        {
+            // A controller placed in a scene can go with its scene mid-run; time is handed back
+            // so it does not stay slowed.
+            if (hitStopRoutine != null)
+            {
+                RestoreTimeScale();
+                hitStopRoutine = null;
+            }
+        }
+
         private IEnumerator RunHitStop(float duration, float stoppedTimeScale)
         {
             previousTimeScale = Time.timeScale;

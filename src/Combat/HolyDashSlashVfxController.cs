@@ -328,7 +328,7 @@ namespace DorviNix.Combat
                 new ParticleSystem.MinMaxGradient(new Color(1f, 0.90f, 0.52f, 0.68f)),
                 ParticleSystemRenderMode.HorizontalBillboard,
                 0f,
-                1.25f,
+                0.125f,
                 1.35f,
                 true);
 
@@ -717,11 +717,11 @@ namespace DorviNix.Combat
             ParticleSystem.ShapeModule shape = particles.shape;
             shape.shapeType = shapeType;
             // One scale vector feeds both kinds of shape. Cones read radius from x and length from
-            // z, with a narrow 7° spread, and boxes use the full scale.
+            // z, with a narrow 7° spread and no further scale, and boxes use the full scale.
             shape.radius = Mathf.Max(0.01f, shapeScale.x);
             shape.angle = 7f;
             shape.length = Mathf.Max(0.05f, shapeScale.z);
-            shape.scale = shapeScale;
+            shape.scale = shapeType == ParticleSystemShapeType.Box ? shapeScale : Vector3.one;
             shape.rotation = Vector3.zero;
 
             // Alpha rises from 0.04 to full by 20% of a particle's life, then fades to zero.

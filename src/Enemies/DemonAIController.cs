@@ -73,7 +73,7 @@ namespace DorviNix.Enemies
         private float obstacleSideSwitchCooldown = 1.15f;
         [SerializeField, Min(0.05f), Tooltip("Сколько секунд демон может почти не двигаться, прежде чем попробует выйти из застревания.")]
         private float stuckRecoveryDelay = 0.62f;
-        [SerializeField, Min(0.001f), Tooltip("Минимальное горизонтальное смещение за кадр, ниже которого демон считается застревающим.")]
+        [SerializeField, Min(0.001f), Tooltip("Минимальное горизонтальное смещение за кадр, ниже которого демон считается застревающим; не больше 18% ожидаемого смещения за кадр.")]
         private float stuckMinPlanarMove = 0.025f;
 
         [Header("Атака")]
@@ -1161,10 +1161,10 @@ namespace DorviNix.Enemies
                 return;
             }
 
-            // Movement counts as stalled when it is below the larger of the configured minimum and
-            // 18% of the expected per-frame travel. Example: runSpeed 3.4 at 60 fps expects about
-            // 0.057 per frame, 18% of that is about 0.010, so the 0.025 minimum wins.
-            float expectedMove = Mathf.Max(stuckMinPlanarMove, speed * Time.deltaTime * 0.18f);
+            // Movement counts as stalled when it is below the smaller of the configured minimum and
+            // 18% of the expected per-frame travel. Example: walkSpeed 1.35 at 60 fps expects about
+            // 0.0225 per frame, 18% of that is about 0.004, which wins over the 0.025 minimum.
+            float expectedMove = Mathf.Min(stuckMinPlanarMove, speed * Time.deltaTime * 0.18f);
             if (planarMove.magnitude <= expectedMove)
             {
                 stuckTimer += Time.deltaTime;

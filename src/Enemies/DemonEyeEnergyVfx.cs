@@ -51,6 +51,17 @@ namespace DorviNix.Enemies
             UpdateEffectPositions();
         }
 
+        private void OnDestroy()
+        {
+            // The eye instances and the particle material were made for this demon alone.
+            for (int i = 0; i < eyeMaterials.Count; i++)
+            {
+                Destroy(eyeMaterials[i]);
+            }
+
+            Destroy(runtimeParticleMaterial);
+        }
+
         private void Update()
         {
             // Pulse multiplier oscillates in [1 - pulseAmount, 1 + pulseAmount]; with the default
@@ -100,9 +111,9 @@ namespace DorviNix.Enemies
 
         /// <summary>
         /// Collects every material whose name contains eyeMaterialName, case-insensitively, on any
-        /// renderer under the visual root, including inactive ones. Reading renderer.materials
-        /// gives per-renderer instances, so the pulse changes only this demon, not the shared
-        /// asset.
+        /// renderer under the visual root, including inactive ones. Only a renderer with an eye
+        /// material has renderer.materials read, which gives it per-renderer instances, so the
+        /// pulse changes only this demon, not the shared asset; OnDestroy frees those instances.
         /// </summary>
         private void CacheEyeMaterials()
         {
@@ -113,7 +124,7 @@ namespace DorviNix.Enemies
             for (int r = 0; r < renderers.Length; r++)
             {
                 Renderer renderer = renderers[r];
-                Material[] materials = renderer.materials;
+                Material[] materials = renderer.sharedMaterials;
                 bool rendererHasEye = false;
                 for (int m = 0; m < materials.Length; m++)
                 {
@@ -125,8 +136,13 @@ namespace DorviNix.Enemies
                         continue;
                     }
 
+                    if (!rendererHasEye)
+                    {
+                        materials = renderer.materials;
+                    }
+
                     rendererHasEye = true;
-                    eyeMaterials.Add(material);
+                    eyeMaterials.Add(materials[m]);
                 }
 
                 if (rendererHasEye)

@@ -384,7 +384,8 @@ namespace DorviNix.Enemies
             }
 
             // Joints are made in a second pass so that every parent body already exists. A bone
-            // whose parent was filtered out gets no joint and moves on its own.
+            // whose parent was filtered out gets no joint, loses one an earlier build gave it, and
+            // moves on its own.
             for (int i = 0; i < BoneSpecs.Length; i++)
             {
                 BoneSpec spec = BoneSpecs[i];
@@ -392,6 +393,11 @@ namespace DorviNix.Enemies
                     !bodiesByBone.TryGetValue(spec.BoneName, out Rigidbody body) ||
                     !bodiesByBone.TryGetValue(spec.ParentName, out Rigidbody parentBody))
                 {
+                    if (bodiesByBone.TryGetValue(spec.BoneName, out Rigidbody orphan) && orphan.TryGetComponent(out CharacterJoint staleJoint))
+                    {
+                        Destroy(staleJoint);
+                    }
+
                     continue;
                 }
 

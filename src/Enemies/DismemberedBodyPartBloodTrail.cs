@@ -126,9 +126,9 @@ namespace DorviNix.Enemies
         }
 
         /// <summary>
-        /// Returns the closest surface point over all enabled child colliders, in the chosen
-        /// anchor's local space; with no usable collider it keeps the raw point relative to this
-        /// transform.
+        /// Returns the closest surface point over all enabled child colliders on active objects, in
+        /// the chosen anchor's local space; with no usable collider it keeps the raw point relative
+        /// to this transform.
         /// </summary>
         private Vector3 GetBleedingAnchorPoint(Vector3 worldPoint, Vector3 normal, out Transform anchor)
         {
@@ -141,7 +141,7 @@ namespace DorviNix.Enemies
             for (int i = 0; i < colliders.Length; i++)
             {
                 Collider part = colliders[i];
-                if (part == null || !part.enabled)
+                if (part == null || !part.enabled || !part.gameObject.activeInHierarchy)
                 {
                     continue;
                 }

@@ -63,6 +63,15 @@ namespace DorviNix.Enemies
             }
         }
 
+        private void OnDestroy()
+        {
+            // The per-filter mesh copies belong to this piece alone and go with it.
+            for (int i = 0; i < meshes.Count; i++)
+            {
+                Destroy(meshes[i].Mesh);
+            }
+        }
+
         private void LateUpdate()
         {
             if (meshes.Count == 0)

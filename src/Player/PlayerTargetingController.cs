@@ -44,6 +44,16 @@ namespace DorviNix.Player
         public TargetableEnemy CurrentTarget => targetingEnabled ? currentTarget : null;
         public bool HasTarget => targetingEnabled && currentTarget != null && currentTarget.IsAlive;
 
+        private void OnDestroy()
+        {
+            // The marker and its runtime material belong to this controller and go with it.
+            if (marker != null)
+            {
+                Destroy(marker.GetComponent<Renderer>().sharedMaterial);
+                Destroy(marker);
+            }
+        }
+
         private void Update()
         {
             // The marker is still updated so that a marker shown earlier gets hidden.

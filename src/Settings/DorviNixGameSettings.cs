@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using DorviNix.Audio;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -308,13 +309,13 @@ namespace DorviNix.Settings
 
             string clipName = source.clip != null ? source.clip.name : string.Empty;
             // Name matching covers the source, its game object and its clip. A missing clip adds
-            // an empty name.
+            // an empty name. "OST" counts only as a word of its own, not inside "ghost" or "post".
             string combined = source.name + " " + source.gameObject.name + " " + clipName;
 
             return ContainsIgnoreCase(combined, "music")
                 || ContainsIgnoreCase(combined, "theme")
                 || ContainsIgnoreCase(combined, "ambient")
-                || ContainsIgnoreCase(combined, "ost")
+                || Regex.IsMatch(combined, "(?<![a-z])ost(?![a-z])", RegexOptions.IgnoreCase)
                 || ContainsIgnoreCase(combined, "музы");
         }
 

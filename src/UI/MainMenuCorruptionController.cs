@@ -631,6 +631,12 @@ namespace DorviNix.UI
             if (material.HasProperty("_Surface"))
             {
                 material.SetFloat("_Surface", 1f);
+                // _Surface alone does not switch the shader: the blend factors, depth write and
+                // keyword of a transparent surface go with it.
+                material.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
+                material.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
+                material.SetFloat("_ZWrite", 0f);
+                material.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             }
 
             if (material.HasProperty("_Blend"))
@@ -727,11 +733,11 @@ namespace DorviNix.UI
                 var next = (i + 1) % sides;
                 var offset = i * 6;
                 triangles[offset] = i * 2;
-                triangles[offset + 1] = i * 2 + 1;
-                triangles[offset + 2] = next * 2 + 1;
+                triangles[offset + 1] = next * 2 + 1;
+                triangles[offset + 2] = i * 2 + 1;
                 triangles[offset + 3] = i * 2;
-                triangles[offset + 4] = next * 2 + 1;
-                triangles[offset + 5] = next * 2;
+                triangles[offset + 4] = next * 2;
+                triangles[offset + 5] = next * 2 + 1;
             }
 
             var mesh = new Mesh { name = "LowPolyRing", vertices = vertices, uv = uvs, triangles = triangles };
@@ -796,8 +802,10 @@ namespace DorviNix.UI
                 var b1 = new Vector3(t1.x, -half, t1.z);
 
                 var topStart = vertices.Count;
-                vertices.Add(t0);
+                // The top rim is added in reverse order (t1 before t0), so top triangles wind
+                // clockwise seen from above and face upward.
                 vertices.Add(t1);
+                vertices.Add(t0);
                 uvs.Add(Vector2.zero);
                 uvs.Add(Vector2.one);
                 triangles.Add(topCenter);
@@ -805,10 +813,10 @@ namespace DorviNix.UI
                 triangles.Add(topStart + 1);
 
                 var bottomStart = vertices.Count;
-                // The bottom rim is added in reverse order (b1 before b0), so bottom triangles
-                // wind opposite to the top and face downward.
-                vertices.Add(b1);
+                // The bottom rim is added in order (b0 before b1), so bottom triangles wind
+                // opposite to the top and face downward.
                 vertices.Add(b0);
+                vertices.Add(b1);
                 uvs.Add(Vector2.zero);
                 uvs.Add(Vector2.one);
                 triangles.Add(bottomCenter);
@@ -1097,7 +1105,7 @@ namespace DorviNix.UI
             }
 
             StopCoroutine(nameof(FlashTitle));
-            StartCoroutine(FlashTitle());
+            StartCoroutine(nameof(FlashTitle));
         }
 
         /// <summary>

@@ -210,9 +210,10 @@ namespace DorviNix.World
         {
             GameObject boss = GameObject.CreatePrimitive(PrimitiveType.Capsule);
             // Parented without keeping world position, then placed in world space so the parent's
-            // transform does not shift the spawn point.
+            // transform does not shift the spawn point. The capsule's pivot is its middle, so it
+            // is placed half its 3.8 height above the spawn point.
             boss.transform.SetParent(parent, false);
-            boss.transform.position = AbbadonSpawnPosition;
+            boss.transform.position = AbbadonSpawnPosition + Vector3.up * 1.9f;
             boss.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             boss.transform.localScale = new Vector3(1.15f, 1.9f, 1.15f);
 
@@ -222,11 +223,11 @@ namespace DorviNix.World
                 renderer.sharedMaterial = CreateAbbadonFallbackMaterial();
             }
 
-            // Capsule height 2.1 with center 1.05 puts the controller's bottom at the object's
-            // pivot.
+            // Capsule height 2 around the pivot matches the capsule mesh, so the controller's
+            // bottom is the body's bottom.
             CharacterController controller = boss.AddComponent<CharacterController>();
-            controller.center = new Vector3(0f, 1.05f, 0f);
-            controller.height = 2.1f;
+            controller.center = Vector3.zero;
+            controller.height = 2f;
             controller.radius = 0.5f;
 
             GameObject glowOwner = new GameObject("Abbadon_Red_Glow");

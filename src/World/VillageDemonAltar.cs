@@ -63,6 +63,14 @@ namespace DorviNix.World
             nextSpawnTime = Time.time + Random.Range(0.35f, 1.1f);
         }
 
+        private void OnDestroy()
+        {
+            // The runtime materials were made for this altar alone.
+            Destroy(healthyStoneMaterial);
+            Destroy(corruptedGlowMaterial);
+            Destroy(destroyedMaterial);
+        }
+
         private void Update()
         {
             if (destroyed)
@@ -170,14 +178,14 @@ namespace DorviNix.World
 
         private void BuildVisualIfEmpty()
         {
-            // Any existing children count as a prebuilt visual; in that case the materials stay
-            // null, so the destroyed look sets a null material.
+            // Any existing children count as a prebuilt visual that keeps its own materials; the
+            // destroyed look's material is made for it too.
+            destroyedMaterial = CreateMaterial("Altar_Broken_Runtime", new Color(0.12f, 0.105f, 0.11f), Color.black);
             if (transform.childCount > 0)
                 return;
 
             healthyStoneMaterial = CreateMaterial("Altar_Stone_Runtime", new Color(0.28f, 0.26f, 0.28f), Color.black);
             corruptedGlowMaterial = CreateMaterial("Altar_Purple_Glow_Runtime", new Color(0.48f, 0.11f, 0.78f), new Color(1.25f, 0.05f, 2.2f));
-            destroyedMaterial = CreateMaterial("Altar_Broken_Runtime", new Color(0.12f, 0.105f, 0.11f), Color.black);
 
             CreatePrimitive("Base", PrimitiveType.Cylinder, new Vector3(0f, 0.18f, 0f), new Vector3(2.15f, 0.36f, 2.15f), healthyStoneMaterial);
             CreatePrimitive("Upper_Ring", PrimitiveType.Cylinder, new Vector3(0f, 0.64f, 0f), new Vector3(1.48f, 0.22f, 1.48f), healthyStoneMaterial);

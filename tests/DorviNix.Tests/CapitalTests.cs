@@ -80,7 +80,7 @@ public class CapitalTests
 
         // Galahad closes in, weakens him with three swings and finishes him with F.
         EngineHost.PressKey(Key.W);
-        RunUntil(() => Vector3.Distance(Hero.transform.position, boss.transform.position) < 1.6f, 3f);
+        RunUntil(() => Vector3.ProjectOnPlane(Hero.transform.position - boss.transform.position, Vector3.up).magnitude < 1.6f, 3f);
         EngineHost.ReleaseKey(Key.W);
         for (int i = 0; i < 3; i++)
         {

@@ -199,12 +199,10 @@ namespace UnityEngine
                 return null;
             }
 
-            string typeName = routine.GetType().Name;
             var coroutine = new Coroutine
             {
                 Owner = owner,
-                Root = routine,
-                MethodName = typeName.StartsWith("<") ? typeName.Substring(1, typeName.IndexOf('>') - 1) : typeName
+                Root = routine
             };
             coroutine.Stack.Push(routine);
             Advance(coroutine);

@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -300,6 +301,19 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
+
+        // Only a coroutine started by its method's name can be stopped by that name.
+        public Coroutine StartCoroutine(string methodName)
+        {
+            var routine = (IEnumerator)GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(this, null);
+            Coroutine coroutine = Engine.StartCoroutine(this, routine);
+            if (coroutine != null)
+            {
+                coroutine.MethodName = methodName;
+            }
+
+            return coroutine;
+        }
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutines(this, c => c == routine);
         public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutines(this, c => c.Root == routine);
         public void StopCoroutine(string methodName) => Engine.StopCoroutines(this, c => c.MethodName == methodName);
