@@ -79,16 +79,17 @@ public class CameraAndTelegraphTests
     }
 
     [Theory]
-    [InlineData(false, 28f)]
-    [InlineData(true, 100f)]
-    public void AbbadonStrikeHitsOnlyAPlayerStillInTheCircle(bool leave, float health)
+    [InlineData(false, false, 28f)]
+    [InlineData(true, false, 100f)]
+    [InlineData(false, true, 100f)]
+    public void AbbadonStrikeHitsOnlyAPlayerStillInTheCircleWhileHeIsNotWeakened(bool leave, bool weaken, float health)
     {
         StartScene(() =>
         {
-            // As CapitalArrivalFlowController builds Abbadon without the prefab.
+            // As CapitalArrivalFlowController builds Abbadon without the prefab, unscaled.
             GameObject boss = GameObject.CreatePrimitive(PrimitiveType.Capsule);
-            boss.transform.position = new Vector3(0f, 0f, 5f);
-            boss.AddComponent<CharacterController>().center = new Vector3(0f, 1.05f, 0f);
+            boss.transform.position = new Vector3(0f, 1f, 5f);
+            boss.AddComponent<CharacterController>();
             boss.AddComponent<TargetableEnemy>();
             boss.AddComponent<AbbadonBossController>();
         });
@@ -108,9 +109,14 @@ public class CameraAndTelegraphTests
             EngineHost.PressKey(Key.D);
         }
 
+        if (weaken)
+        {
+            Object.FindFirstObjectByType<TargetableEnemy>().ReceiveAreaDamage(999f, null, true);
+        }
+
         EngineHost.Run(1.4f);
         EngineHost.ReleaseKey(Key.D);
-        Assert.True(fill.localScale.x > start + 4f); // grows toward the 6.4 diameter
+        Assert.True(weaken ? fill == null : fill.localScale.x > start + 4f); // grows toward the 6.4 diameter
         Assert.Equal(100f, hero.GetComponent<PlayerHealth>().Current);
         EngineHost.Run(0.8f);
         Assert.Equal(health, hero.GetComponent<PlayerHealth>().Current, 1);

@@ -9,6 +9,7 @@ using DorviNix.Player;
 using DorviNix.World;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 public class EnemyCombatTests : IDisposable
@@ -92,12 +93,26 @@ public class EnemyCombatTests : IDisposable
         return Enumerable.Range(0, root.childCount).Select(i => root.GetChild(i).name).ToList();
     }
 
+    private static void RunUntil(Func<bool> done)
+    {
+        for (int frame = 0; frame < 900 && !done(); frame++)
+        {
+            EngineHost.Step();
+        }
+
+        Assert.True(done());
+    }
+
     private static void AssertNoErrors() => Assert.DoesNotContain(EngineHost.Log, line => line.Contains("Exception"));
 
     [Fact]
     public void NormalHitsWeakenTheDemonToTheFinisherThresholdAndItDodgesOrFlinches()
     {
-        Start(() => BuildDemon("Демон", new Vector3(0f, 0f, 1.1f), ai: false));
+        Start(() =>
+        {
+            BuildDemon("Демон", new Vector3(0f, 0f, 1.1f), ai: false);
+            new GameObject("HitStopController", typeof(HitStopController));
+        });
         var enemy = Find<TargetableEnemy>("Демон");
         var animator = enemy.GetComponentInChildren<Animator>();
         Swing();
@@ -109,13 +124,27 @@ public class EnemyCombatTests : IDisposable
         Assert.False(animator.GetBool("Dodge")); // the flinch cancels the dodge
         Assert.Contains("F - Добить", EngineHost.ScreenTexts());
         Assert.Empty(kills);
+
+        // The scene's own hit stop controller goes with its scene mid-run and hands time back.
+        Player.Click();
+        RunUntil(() => Time.timeScale < 1f);
+        SceneManager.LoadScene("T");
+        EngineHost.Step();
+        Assert.Equal(1f, Time.timeScale);
+        Assert.Equal(0.02f, Time.fixedDeltaTime, 5);
         AssertNoErrors();
     }
 
     [Fact]
     public void TheDiagonalFinisherSplitsTheWaitingDemonAndCreditsGalahadOnce()
     {
-        Start(() => BuildDemon("Демон", new Vector3(0f, 0f, 1.1f), ai: false));
+        // The demon stands on a raised floor (top at 0) over a lower one (top at -6).
+        Start(() =>
+        {
+            BuildDemon("Демон", new Vector3(0f, 0f, 1.1f), ai: false);
+            new GameObject("Bridge", typeof(BoxCollider)) { transform = { position = new Vector3(0f, -0.25f, 1.1f), localScale = new Vector3(4f, 0.5f, 4f) } };
+            new GameObject("Ground", typeof(BoxCollider)) { transform = { position = new Vector3(0f, -6.5f, 1.1f), localScale = new Vector3(20f, 1f, 20f) } };
+        });
         var enemy = Find<TargetableEnemy>("Демон");
         Swing(3);
         Finish();
@@ -124,6 +153,15 @@ public class EnemyCombatTests : IDisposable
         Assert.Single(Pieces(), "Demon_DiagonalUpperPreparedHalf");
         Assert.Single(Pieces(), "Demon_DiagonalLowerPreparedHalf");
         Assert.All(enemy.transform.GetChild(0).GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
+
+        // The halves' blood pools on the raised floor, and their wobbling mesh copies go with them.
+        EngineHost.Run(1f);
+        Assert.All(UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Where(p => p.name == "Лужа_Крови_Частицы"), p => Assert.Equal(0.012f, p.transform.position.y, 3));
+        List<Mesh> meshes = GameObject.Find("Runtime_DismemberedParts").GetComponentsInChildren<DismemberedSoftBodyJiggle>().SelectMany(j => j.GetComponentsInChildren<MeshFilter>()).Select(f => f.sharedMesh).ToList();
+        Assert.NotEmpty(meshes);
+        RunUntil(() => GameObject.Find("Runtime_DismemberedParts").transform.childCount == 0);
+        EngineHost.Step();
+        Assert.All(meshes, mesh => Assert.True(mesh == null));
         AssertNoErrors();
     }
 
@@ -152,6 +190,13 @@ public class EnemyCombatTests : IDisposable
         Assert.False(bodies[2].GetComponent<CharacterController>().enabled);
         Assert.False(Find<Rigidbody>("CC_Base_Hip").isKinematic);
         Assert.Equal(bodies.Select(body => (KillCreditOwner.Галахад, body)), kills);
+
+        // A cut plane set after the ragdoll's Awake leaves the hip out: the waist loses its joint to it.
+        GameObject cut = BuildDemon("Cut", front, parts: false, bones: true, ai: false);
+        cut.AddComponent<DemonRagdollController>().ConfigureCutPlaneFilter(front + Vector3.up * 0.6f, Vector3.up, 1f, 0f);
+        Swing(3);
+        Finish();
+        Assert.Equal("CC_Base_Spine01", Assert.Single(cut.GetComponentsInChildren<CharacterJoint>()).name);
         AssertNoErrors();
     }
 
@@ -219,11 +264,35 @@ public class EnemyCombatTests : IDisposable
         Assert.Equal(held, health.Current);
     }
 
+    /// <summary>A demon walking the open at 60 fps is not taken for stuck: no sideways bypass starts.</summary>
+    [Fact]
+    public void AWanderingDemonInTheOpenNeverStartsAStuckRecovery()
+    {
+        Start(() => BuildDemon("Демон", new Vector3(0f, 0f, 40f)));
+        var ai = Find<DemonAIController>("Демон");
+        var bypassUntil = typeof(DemonAIController).GetField("obstacleBypassUntil", (System.Reflection.BindingFlags)36);
+        Vector3 start = ai.transform.position;
+        for (int frame = 0; frame < 8 * 60; frame++)
+        {
+            EngineHost.Step();
+            Assert.Equal(0f, (float)bypassUntil.GetValue(ai));
+        }
+
+        Assert.True(Vector3.Distance(start, ai.transform.position) > 1f);
+    }
+
     [Fact]
     public void TheAltarFallsToFiveHitsAndKeepsTwoOfItsDemonsAlive()
     {
         EngineHost.RegisterResource("Enemies/Demon_1_lvl", () => BuildDemon("Demon_1_lvl", Vector3.zero));
-        Start(() => new GameObject("Altar", typeof(VillageDemonAltar)).transform.position = new Vector3(0f, 0f, 40f));
+        Start(() =>
+        {
+            // An altar with a prebuilt visual.
+            var stone = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            stone.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            stone.transform.SetParent(new GameObject("Altar") { transform = { position = new Vector3(0f, 0f, 40f) } }.transform, false);
+            stone.transform.parent.gameObject.AddComponent<VillageDemonAltar>();
+        });
         var altar = Find<VillageDemonAltar>("Altar");
         Func<List<TargetableEnemy>> alive = () => UnityEngine.Object.FindObjectsByType<TargetableEnemy>(FindObjectsSortMode.None).Where(e => e.IsAlive).ToList();
         EngineHost.Run(12f);
@@ -238,6 +307,7 @@ public class EnemyCombatTests : IDisposable
         Assert.False(altar.IsDestroyed);
         Swing();
         Assert.True(altar.IsDestroyed);
+        Assert.Equal("Altar_Broken_Runtime", altar.GetComponentInChildren<Renderer>().sharedMaterial.name);
         AssertNoErrors();
     }
 

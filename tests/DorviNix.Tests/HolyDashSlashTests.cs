@@ -62,7 +62,22 @@ public class HolyDashSlashTests
         Player.Click(1);
         Assert.True(stamina.Current < stamina.Max);
         Assert.False(slash.IsReady);
-        EngineHost.Run(1f);
+
+        // The impact's shock ring plays out before its emitter goes.
+        GameObject ring = null;
+        for (int frame = 0; frame < 60 && ring == null; frame++)
+        {
+            EngineHost.Step();
+            ring = GameObject.Find("Holy Impact Ring");
+        }
+
+        ParticleSystem.MainModule main = ring.GetComponent<ParticleSystem>().main;
+        float ringEnds = main.startDelay.constant + main.startLifetime.constant;
+        for (float t = 0f; ring != null; t += 1f / 60f)
+        {
+            EngineHost.Step();
+            Assert.True(ring != null || t >= ringEnds);
+        }
 
         Assert.Equal(6f, player.transform.position.z - startZ, 2);
         Assert.True(Health(0) < 1f);

@@ -38,6 +38,16 @@ public class MainMenuTests
     {
         StartMenu();
         Assert.Equal(new[] { "DORVINIX", "ПРОБУЖДЕНИЕ КЛИНКА", "Новая игра", "Настройки", "Разработчики", "Выйти" }, EngineHost.ScreenTexts());
+
+        // The halo's faces turn to the camera (Unity's front faces wind clockwise, normal b-a × c-a).
+        Transform halo = GameObject.Find("Broken_Halo").transform;
+        Mesh ring = halo.GetComponent<MeshFilter>().sharedMesh;
+        Vector3 eye = Camera.main.transform.position;
+        for (int i = 0; i < ring.triangles.Length; i += 3)
+        {
+            Vector3[] corner = Enumerable.Range(i, 3).Select(k => halo.TransformPoint(ring.vertices[ring.triangles[k]])).ToArray();
+            Assert.True(Vector3.Dot(Vector3.Cross(corner[1] - corner[0], corner[2] - corner[0]), eye - corner[0]) > 0f);
+        }
     }
 
     [Fact]

@@ -249,6 +249,21 @@ public class VillageTests : IDisposable
         Swing();
         Assert.True(demon.GetComponentInChildren<Animator>().GetBool("Dodge"));
         Assert.True(Vector3.Distance(demon.transform.position, Hero.position) > 1.5f); // from 1.3
+
+        // A demon made from a prefab with an eye material copies only that one, and frees the copy with it.
+        GameObject prefab = GameScenes.BuildDemon("Demon_1_lvl");
+        EngineHost.SetField(prefab.GetComponent<DemonEyeEnergyVfx>(), "visualRoot", prefab.transform.GetChild(0));
+        Renderer[] parts = prefab.transform.GetChild(0).GetComponentsInChildren<Renderer>();
+        Material skin = parts[0].sharedMaterial = new Material(Shader.Find("Standard")) { name = "Demon_Skin" };
+        Material eye = parts[1].sharedMaterial = new Material(Shader.Find("Standard")) { name = "Red_Pbr" };
+        GameObject clone = Object.Instantiate(prefab);
+        Renderer[] cloneParts = clone.transform.GetChild(0).GetComponentsInChildren<Renderer>();
+        Material eyeCopy = cloneParts[1].sharedMaterial;
+        Assert.Same(skin, cloneParts[0].sharedMaterial);
+        Assert.NotSame(eye, eyeCopy);
+        Object.Destroy(clone);
+        EngineHost.Run(0.1f);
+        Assert.True(eyeCopy == null && eye != null);
     }
 
     [Fact]

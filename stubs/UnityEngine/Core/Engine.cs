@@ -29,6 +29,13 @@ namespace UnityEngine
 
         internal static void Reset()
         {
+            // A new run holds none of the last one's objects, even where a static still names them.
+            foreach (GameObject go in SceneObjects)
+            {
+                go.isDestroyed = true;
+                go.components.ForEach(c => c.isDestroyed = true);
+            }
+
             SceneObjects.Clear();
             Behaviours.Clear();
             Awoken.Clear();
