@@ -314,6 +314,7 @@ namespace UnityEngine
 
             return coroutine;
         }
+
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutines(this, c => c == routine);
         public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutines(this, c => c.Root == routine);
         public void StopCoroutine(string methodName) => Engine.StopCoroutines(this, c => c.MethodName == methodName);
