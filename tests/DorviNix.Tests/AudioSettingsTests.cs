@@ -27,10 +27,7 @@ public class AudioSettingsTests
         SettingsPanelTests.Click("Громкость музыки/+");
         SettingsPanelTests.Click("Закрыть");
         Player.Click(308f, 766f);
-        for (int i = 0; i < 600 && SceneManager.GetActiveScene().name != GameScenes.Village; i++)
-        {
-            EngineHost.Step();
-        }
+        Player.RunUntil(() => SceneManager.GetActiveScene().name == GameScenes.Village, 10f);
 
         AudioSource[] sources = GameObject.Find("DorviNix_Background_Music").GetComponentsInChildren<AudioSource>();
         float expected = 0.42f * 0.3f;

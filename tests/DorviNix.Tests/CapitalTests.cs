@@ -10,6 +10,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Player;
 
 /// <summary>Issue 6, jobs 7–10: the capital, the music, death, and the skills in the village.</summary>
 public class CapitalTests
@@ -28,16 +29,6 @@ public class CapitalTests
     }
 
     private static GameObject Hero => GameObject.Find("Галахад");
-
-    private static void RunUntil(Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds && !done(); t += 1f / 60f)
-        {
-            EngineHost.Step();
-        }
-
-        Assert.True(done());
-    }
 
     /// <summary>Waits for each dialogue line in full (typing ends with a short guard), then continues with Space.</summary>
     private static void ReadLines(params string[] lines)

@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Player;
 
 public class EnemyCombatTests : IDisposable
 {
@@ -93,16 +94,6 @@ public class EnemyCombatTests : IDisposable
         return Enumerable.Range(0, root.childCount).Select(i => root.GetChild(i).name).ToList();
     }
 
-    private static void RunUntil(Func<bool> done)
-    {
-        for (int frame = 0; frame < 900 && !done(); frame++)
-        {
-            EngineHost.Step();
-        }
-
-        Assert.True(done());
-    }
-
     private static void AssertNoErrors() => Assert.DoesNotContain(EngineHost.Log, line => line.Contains("Exception"));
 
     [Fact]
@@ -127,7 +118,7 @@ public class EnemyCombatTests : IDisposable
 
         // The scene's own hit stop controller goes with its scene mid-run and hands time back.
         Player.Click();
-        RunUntil(() => Time.timeScale < 1f);
+        RunUntil(() => Time.timeScale < 1f, 1f);
         SceneManager.LoadScene("T");
         EngineHost.Step();
         Assert.Equal(1f, Time.timeScale);
@@ -159,7 +150,7 @@ public class EnemyCombatTests : IDisposable
         Assert.All(UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Where(p => p.name == "Лужа_Крови_Частицы"), p => Assert.Equal(0.012f, p.transform.position.y, 3));
         List<Mesh> meshes = GameObject.Find("Runtime_DismemberedParts").GetComponentsInChildren<DismemberedSoftBodyJiggle>().SelectMany(j => j.GetComponentsInChildren<MeshFilter>()).Select(f => f.sharedMesh).ToList();
         Assert.NotEmpty(meshes);
-        RunUntil(() => GameObject.Find("Runtime_DismemberedParts").transform.childCount == 0);
+        RunUntil(() => GameObject.Find("Runtime_DismemberedParts").transform.childCount == 0, 15f);
         EngineHost.Step();
         Assert.All(meshes, mesh => Assert.True(mesh == null));
         AssertNoErrors();

@@ -5,6 +5,7 @@ using DorviNix.World;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Player;
 
 public class HolyDashSlashTests
 {
@@ -65,12 +66,7 @@ public class HolyDashSlashTests
 
         // The impact's shock ring plays out before its emitter goes.
         GameObject ring = null;
-        for (int frame = 0; frame < 60 && ring == null; frame++)
-        {
-            EngineHost.Step();
-            ring = GameObject.Find("Holy Impact Ring");
-        }
-
+        RunUntil(() => (ring = GameObject.Find("Holy Impact Ring")) != null, 1f);
         ParticleSystem.MainModule main = ring.GetComponent<ParticleSystem>().main;
         float ringEnds = main.startDelay.constant + main.startLifetime.constant;
         for (float t = 0f; ring != null; t += 1f / 60f)

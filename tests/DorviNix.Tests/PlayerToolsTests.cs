@@ -8,6 +8,7 @@ using DorviNix.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static Player;
 
 public class PlayerToolsTests
 {
@@ -36,16 +37,6 @@ public class PlayerToolsTests
         var demon = new GameObject("Demon", new[] { typeof(CapsuleCollider), typeof(TargetableEnemy) }.Concat(extra).ToArray());
         demon.transform.position = Quaternion.Euler(0f, angle, 0f) * new Vector3(0f, 0f, 1.5f);
         return demon.GetComponent<TargetableEnemy>();
-    }
-
-    private static void RunUntil(Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds && !done(); t += 1f / 60f)
-        {
-            EngineHost.Step();
-        }
-
-        Assert.True(done());
     }
 
     [Fact]

@@ -11,6 +11,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static Player;
 using Object = UnityEngine.Object;
 
 /// <summary>The village (PrototypeCombat) of the start's scenes, played as the typed commands do.</summary>
@@ -37,16 +38,6 @@ public class VillageTests : IDisposable
     private static Transform Hero => GameObject.FindWithTag("Player").transform;
 
     private static bool Shows(string text) => EngineHost.ScreenTexts().Contains(text);
-
-    private static void RunUntil(Func<bool> done, float seconds)
-    {
-        for (float t = 0f; t < seconds && !done(); t += 1f / 60f)
-        {
-            EngineHost.Step();
-        }
-
-        Assert.True(done());
-    }
 
     /// <summary>Starts in the village, skips the opening with its button and, if asked, goes in by the north gate.</summary>
     private static void StartVillage(bool enter)
