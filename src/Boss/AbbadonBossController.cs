@@ -49,6 +49,11 @@ namespace DorviNix.Boss
         private float verticalVelocity;
 
         /// <summary>
+        /// No living target, or a boss that is dead or can be finished: no chase and no strike.
+        /// </summary>
+        private bool IsOutOfFight => targetHealth == null || targetHealth.IsDead || targetableEnemy == null || !targetableEnemy.IsAlive || targetableEnemy.CanBeFinished;
+
+        /// <summary>
         /// The cooldown starts at firstAttackDelay, so the first strike waits at least 1.2 s after
         /// spawn by default.
         /// </summary>
@@ -70,7 +75,7 @@ namespace DorviNix.Boss
 
             // With no living target, or a boss that is dead or can be finished, the boss only
             // falls and idles; gravity still runs so it stays grounded.
-            if (targetHealth == null || targetHealth.IsDead || targetableEnemy == null || !targetableEnemy.IsAlive || targetableEnemy.CanBeFinished)
+            if (IsOutOfFight)
             {
                 ApplyGravity(Vector3.zero);
                 CrossFadeIfPossible(idleStateName);
@@ -125,7 +130,7 @@ namespace DorviNix.Boss
                 // If the boss dies or can be finished, or the player dies, mid-warning the marker
                 // is removed and no damage is dealt; the cooldown is left unchanged. Update then
                 // idles the boss alone.
-                if (targetableEnemy == null || !targetableEnemy.IsAlive || targetableEnemy.CanBeFinished || targetHealth == null || targetHealth.IsDead)
+                if (IsOutOfFight)
                 {
                     if (telegraph != null)
                     {
