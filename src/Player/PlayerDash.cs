@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 namespace DorviNix.Player
 {
     /// <summary>
-    /// F1.E4.S3: простой dash на Shift без боевого урона.
+    /// Простой dash на Shift без боевого урона.
     /// Не участвует в kill босса и сохраняет no-kill совместимость.
     /// </summary>
     [RequireComponent(typeof(PlayerMovementCameraRelative))]

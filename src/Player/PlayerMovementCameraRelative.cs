@@ -4,7 +4,7 @@ using UnityEngine.InputSystem;
 namespace DorviNix.Player
 {
     /// <summary>
-    /// F1.E4.S3: camera-relative движение и поворот Галахада по направлению WASD.
+    /// Camera-relative движение и поворот Галахада по направлению WASD.
     /// </summary>
     [RequireComponent(typeof(CharacterController))]
     public sealed class PlayerMovementCameraRelative : MonoBehaviour

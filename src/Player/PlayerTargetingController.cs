@@ -6,7 +6,7 @@ using UnityEngine.InputSystem;
 namespace DorviNix.Player
 {
     /// <summary>
-    /// F1.E4.S3: автозахват ближайшей пригодной цели вокруг игрока.
+    /// Автозахват ближайшей пригодной цели вокруг игрока.
     /// Tab оставлен как debug/input-proof переключатель на случай ручной проверки.
     /// </summary>
     public sealed class PlayerTargetingController : MonoBehaviour

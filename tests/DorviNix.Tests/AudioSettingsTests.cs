@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
-/// <summary>Issue 9: the volume settings hold for the music and the sounds made during play.</summary>
+/// <summary>The volume settings hold for the music and the sounds made during play.</summary>
 public class AudioSettingsTests
 {
     private static void StartWithPrefs(string prefs, string scene)

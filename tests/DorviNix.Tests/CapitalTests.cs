@@ -12,7 +12,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using static Player;
 
-/// <summary>Issue 6, jobs 7–10: the capital, the music, death, and the skills in the village.</summary>
+/// <summary>The capital, the music, death, and the skills in the village.</summary>
 public class CapitalTests
 {
     private static readonly Vector3 Fountain = new Vector3(2f, 0f, 49.5f);

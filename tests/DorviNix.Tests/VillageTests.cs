@@ -221,7 +221,7 @@ public class VillageTests : IDisposable
         Assert.Equal(4, lights.Count(l => l.type != LightType.Directional && l.shadows != LightShadows.None));
     }
 
-    /// <summary>Issue 11: the start's demon glows from both eyes and dodges back from a first hit.</summary>
+    /// <summary>The start's demon glows from both eyes and dodges back from a first hit.</summary>
     [Fact]
     public void AltarDemonsGlowFromBothEyesAndAFreshOneDodgesBackFromAHit()
     {
@@ -310,7 +310,7 @@ public class VillageTests : IDisposable
         Assert.Equal(GameScenes.Village, SceneManager.GetActiveScene().name);
         RunUntil(() => SceneManager.GetActiveScene().name == GameScenes.Capital, 3f);
 
-        // Issue 10: a right click during the King's arrival line neither moves Galahad nor spends stamina.
+        // A right click during the King's arrival line neither moves Galahad nor spends stamina.
         const string line = "У фонтана разверзлась печать. Срази Аббадона, Галахад.";
         var stamina = Hero.GetComponent<PlayerStamina>();
         RunUntil(() => Shows(line), 5f);
