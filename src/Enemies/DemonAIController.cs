@@ -284,23 +284,22 @@ namespace DorviNix.Enemies
             cooldownTimer = Mathf.Max(cooldownTimer, 0.35f);
             SchedulePersonalAttack(minPersonalAttackPause, maxPersonalAttackPause);
 
-            Vector3 attackerDirection = attacker != null
+            Vector3 awayFromAttacker = attacker != null
                 ? Vector3.ProjectOnPlane(transform.position - attacker.position, Vector3.up)
                 : -transform.forward;
 
-            if (attackerDirection.sqrMagnitude <= 0.001f)
+            if (awayFromAttacker.sqrMagnitude <= 0.001f)
             {
-                attackerDirection = -transform.forward;
+                awayFromAttacker = -transform.forward;
             }
 
-            // The demon turns away from the attacker, and attackerDirection is the push direction.
+            // The demon faces the attacker, and awayFromAttacker is the push direction.
             // UpdateDodgeReaction then turns it to face the attacker again each frame.
-            Vector3 dodgeDirection = -attackerDirection;
-            FaceDirection(dodgeDirection);
+            FaceDirection(-awayFromAttacker);
 
             dodgeTotalDuration = Mathf.Max(0.05f, duration);
             dodgeTimer = dodgeTotalDuration;
-            dodgeVelocity = attackerDirection.normalized * Mathf.Max(0f, backwardImpulse);
+            dodgeVelocity = awayFromAttacker.normalized * Mathf.Max(0f, backwardImpulse);
             dodgeSource = attacker;
 
             string dodgeState = string.IsNullOrWhiteSpace(stateName) ? dodgeStateName : stateName;
@@ -1164,8 +1163,8 @@ namespace DorviNix.Enemies
             // Movement counts as stalled when it is below the smaller of the configured minimum and
             // 18% of the expected per-frame travel. Example: walkSpeed 1.35 at 60 fps expects about
             // 0.0225 per frame, 18% of that is about 0.004, which wins over the 0.025 minimum.
-            float expectedMove = Mathf.Min(stuckMinPlanarMove, speed * Time.deltaTime * 0.18f);
-            if (planarMove.magnitude <= expectedMove)
+            float stallThreshold = Mathf.Min(stuckMinPlanarMove, speed * Time.deltaTime * 0.18f);
+            if (planarMove.magnitude <= stallThreshold)
             {
                 stuckTimer += Time.deltaTime;
             }
@@ -1269,10 +1268,9 @@ namespace DorviNix.Enemies
                 return false;
             }
 
-            Vector3 normal = hit.normal;
             // Surfaces with a normal steeper than roughly 47° from vertical (dot with up at most
             // 0.68) block movement. Flatter hits are treated as ground or ramps and ignored.
-            return Vector3.Dot(normal, Vector3.up) <= 0.68f;
+            return Vector3.Dot(hit.normal, Vector3.up) <= 0.68f;
         }
 
         private bool IsBlockingObstacleCollider(Collider obstacle)
@@ -1317,10 +1315,10 @@ namespace DorviNix.Enemies
             }
 
             Vector3 center = position + transform.rotation * characterController.center;
-            float forwardBias = characterController.radius + 0.15f;
+            float minProbeHeight = characterController.radius + 0.15f;
             // The probe is raised to at least radius + 0.15 above the feet so the sphere does not
             // scrape the ground it stands on.
-            center.y = Mathf.Max(center.y, position.y + forwardBias);
+            center.y = Mathf.Max(center.y, position.y + minProbeHeight);
             return center;
         }
 

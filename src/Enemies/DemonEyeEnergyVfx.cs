@@ -244,11 +244,10 @@ namespace DorviNix.Enemies
             Vector3 center = bounds.center;
             center.y = Mathf.Lerp(bounds.min.y, bounds.max.y, eyeHeight01);
             float side = eyeIndex == 0 ? -1f : 1f;
-            Vector3 position = center
+            return center
                 + transform.right * (eyeHorizontalOffset * side)
                 + transform.forward * eyeForwardOffset
                 + transform.up * eyeUpOffset;
-            return position;
         }
 
         private Transform GetEyeAnchor(int eyeIndex)

@@ -233,13 +233,13 @@ namespace DorviNix.Enemies
                 away = -transform.forward;
             }
 
-            // The kick is applied downward despite its name, and is kept within 0.05..0.35. For
+            // The kick is applied downward and is kept within 0.05..0.35. For
             // example, impulse 2 and upImpulse 5 with the default multiplier 0.08 give 2*0.08 +
             // 5*0.08*0.1 = 0.16 + 0.04 = 0.2.
-            float upKick = Mathf.Min(0.35f, Mathf.Max(0.05f, impulse * 0.08f + upImpulse * deathUpImpulseMultiplier * 0.1f));
+            float downKick = Mathf.Min(0.35f, Mathf.Max(0.05f, impulse * 0.08f + upImpulse * deathUpImpulseMultiplier * 0.1f));
             // The horizontal part is impulse times deathImpulseMultiplier. With impulse 2 and the
             // default 0.38 that is 0.76 sideways plus 0.2 down, a magnitude of about 0.79.
-            Vector3 force = away.normalized * (impulse * deathImpulseMultiplier) + Vector3.down * upKick;
+            Vector3 force = away.normalized * (impulse * deathImpulseMultiplier) + Vector3.down * downKick;
             // The capped magnitude of 0.75 keeps any death hit from launching the body. In the
             // example above, 0.79 is scaled down to 0.75.
             hip.AddForce(Vector3.ClampMagnitude(force, 0.75f), ForceMode.Impulse);

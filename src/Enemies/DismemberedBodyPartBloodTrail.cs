@@ -109,11 +109,10 @@ namespace DorviNix.Enemies
             // Setting the time to now makes the first puddle appear at once instead of one
             // interval later.
             nextPuddleTime = Time.time;
-            Vector3 worldPoint = GetWorldBleedingPoint();
             BloodFxSpawner.SpawnBloodBleeding(
                 bloodBleedingPrefab,
                 bleedingAnchor != null ? bleedingAnchor : transform,
-                worldPoint,
+                GetWorldBleedingPoint(),
                 bleedingNormal,
                 bloodScale,
                 bleedingDuration);

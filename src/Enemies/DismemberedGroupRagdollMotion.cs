@@ -209,16 +209,16 @@ namespace DorviNix.Enemies
                     continue;
                 }
 
-                Bounds mesh = filter.sharedMesh.bounds;
-                Vector3 center = filter.transform.localPosition + mesh.center;
+                Bounds meshBounds = filter.sharedMesh.bounds;
+                Vector3 center = filter.transform.localPosition + meshBounds.center;
                 if (!initialized)
                 {
-                    bounds = new Bounds(center, mesh.size);
+                    bounds = new Bounds(center, meshBounds.size);
                     initialized = true;
                 }
                 else
                 {
-                    bounds.Encapsulate(new Bounds(center, mesh.size));
+                    bounds.Encapsulate(new Bounds(center, meshBounds.size));
                 }
             }
 

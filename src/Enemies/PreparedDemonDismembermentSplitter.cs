@@ -398,7 +398,7 @@ namespace DorviNix.Enemies
             // A near-zero direction falls back to the enemy's right, so normalizing never divides
             // by zero. The negated direction is also used as the blood spray direction below.
             Vector3 safeDirection = impulseDirection.sqrMagnitude > 0.001f ? impulseDirection.normalized : enemyRoot.right;
-            float safeSideImpulse = splitImpulse * pieceSideImpulseScale;
+            float sideImpulse = splitImpulse * pieceSideImpulseScale;
             Vector3 flatSide = Vector3.ProjectOnPlane(safeDirection, Vector3.up);
             if (flatSide.sqrMagnitude <= 0.001f)
             {
@@ -408,7 +408,7 @@ namespace DorviNix.Enemies
             // Worked example with splitImpulse 5 and the defaults: side = 5 * 0.07 = 0.35; up is
             // capped at 0.04; down = max(0.08, 5 * 0.08) = 0.4. The result is then clamped to 0.65
             // and scaled by 0.55 on the root, so pieces drift and drop rather than fly.
-            Vector3 force = flatSide.normalized * safeSideImpulse + Vector3.up * Mathf.Min(Mathf.Max(0f, splitUpImpulse), 0.04f) + Vector3.down * Mathf.Max(pieceDownImpulse, splitImpulse * 0.08f);
+            Vector3 force = flatSide.normalized * sideImpulse + Vector3.up * Mathf.Min(Mathf.Max(0f, splitUpImpulse), 0.04f) + Vector3.down * Mathf.Max(pieceDownImpulse, splitImpulse * 0.08f);
             Vector3 sideCross = Vector3.Cross(Vector3.up, flatSide.normalized) + Random.insideUnitSphere * 0.18f;
             if (sideCross.sqrMagnitude <= 0.001f)
             {
@@ -864,11 +864,10 @@ namespace DorviNix.Enemies
 
         private static string[] GetHandDetachPriority(Transform enemyRoot, Transform attacker, PlayerAttackKind attackKind)
         {
-            Vector3 awayFromAttacker = attacker != null ? Vector3.ProjectOnPlane(attacker.position - enemyRoot.position, Vector3.up) : Vector3.zero;
-            // awayFromAttacker here points from the enemy toward the attacker. An attacker on or
-            // to the right of the enemy's right side puts the right hand first, whatever the
-            // attack kind.
-            if (attacker != null && Vector3.Dot(awayFromAttacker, enemyRoot.right) >= 0f)
+            Vector3 toAttacker = attacker != null ? Vector3.ProjectOnPlane(attacker.position - enemyRoot.position, Vector3.up) : Vector3.zero;
+            // An attacker on or to the right of the enemy's right side puts the right hand first,
+            // whatever the attack kind.
+            if (attacker != null && Vector3.Dot(toAttacker, enemyRoot.right) >= 0f)
             {
                 return new[] { RightHand, LeftHand };
             }
