@@ -396,16 +396,16 @@ namespace DorviNix.Combat
         /// </summary>
         public static void SpawnDemonCutGlow(Vector3 center, Vector3 forwardDirection, float bodyWidth)
         {
-            Vector3 right = Vector3.ProjectOnPlane(forwardDirection, Vector3.up);
-            if (right.sqrMagnitude <= 0.001f)
+            Vector3 flatForward = Vector3.ProjectOnPlane(forwardDirection, Vector3.up);
+            if (flatForward.sqrMagnitude <= 0.001f)
             {
-                right = Vector3.forward;
+                flatForward = Vector3.forward;
             }
 
-            right.Normalize();
+            flatForward.Normalize();
             // Up crossed with the flattened forward gives the horizontal sideways axis that the
             // cut lies along.
-            Vector3 lateral = Vector3.Cross(Vector3.up, right);
+            Vector3 lateral = Vector3.Cross(Vector3.up, flatForward);
             if (lateral.sqrMagnitude <= 0.001f)
             {
                 lateral = Vector3.right;
@@ -418,7 +418,7 @@ namespace DorviNix.Combat
             Vector3 start = center - lateral * width * 0.72f;
             Vector3 end = center + lateral * width * 0.72f;
             GameObject root = CreateRuntimeRoot("VFX_HolyDashSlash_DemonCutGlow");
-            root.transform.SetPositionAndRotation(center, Quaternion.LookRotation(right, Vector3.up));
+            root.transform.SetPositionAndRotation(center, Quaternion.LookRotation(flatForward, Vector3.up));
 
             CreateSlashLine("Holy Cut Core", root.transform, start, end, 0f, GetStreakMaterial(), width * 0.22f, width * 0.08f);
             // The halos are raised or lowered by 3.5 cm and slightly offset sideways, so the three
@@ -632,8 +632,8 @@ namespace DorviNix.Combat
         /// </summary>
         private static void CreateSlashLine(string name, Transform parent, Vector3 start, Vector3 end, float sideOffset, Material material, float startWidth, float endWidth)
         {
-            Vector3 lateral = end - start;
-            Vector3 forward = lateral.sqrMagnitude > 0.001f ? lateral.normalized : Vector3.forward;
+            Vector3 path = end - start;
+            Vector3 forward = path.sqrMagnitude > 0.001f ? path.normalized : Vector3.forward;
             Vector3 side = Vector3.Cross(Vector3.up, forward);
             if (side.sqrMagnitude <= 0.001f)
             {
@@ -1147,7 +1147,7 @@ namespace DorviNix.Combat
             }
             if (material.HasProperty("_SrcBlend"))
             {
-                material.SetFloat("_SrcBlend", additive ? (float)BlendMode.SrcAlpha : (float)BlendMode.SrcAlpha);
+                material.SetFloat("_SrcBlend", (float)BlendMode.SrcAlpha);
             }
             if (material.HasProperty("_DstBlend"))
             {
