@@ -336,9 +336,9 @@ namespace DorviNix.Player
                 return;
             }
 
-            var width = Screen.width * finisherPromptScreenPosition.x - 110f;
-            var height = Screen.height * finisherPromptScreenPosition.y - 21f;
-            GUI.Label(new Rect(width, height, 220f, 42f), finisherPromptText);
+            var x = Screen.width * finisherPromptScreenPosition.x - 110f;
+            var y = Screen.height * finisherPromptScreenPosition.y - 21f;
+            GUI.Label(new Rect(x, y, 220f, 42f), finisherPromptText);
         }
 
         public void StartNormalAttack()
@@ -1608,11 +1608,11 @@ namespace DorviNix.Player
                 DrawSectorGizmo(origin, forward, normalAttack.HitDistance, normalAttack.HitAngle, normalAttackGizmoColor);
             }
 
-            var finisherAttack = GetFinisherAttack();
-            if (finisherAttack != null)
+            var finisher = GetFinisherAttack();
+            if (finisher != null)
             {
                 // Drawn slightly higher so it does not overlap the normal-attack sector.
-                DrawSectorGizmo(origin + Vector3.up * 0.04f, forward, finisherAttack.HitDistance, finisherAttack.HitAngle, finisherAttackGizmoColor);
+                DrawSectorGizmo(origin + Vector3.up * 0.04f, forward, finisher.HitDistance, finisher.HitAngle, finisherAttackGizmoColor);
             }
         }
 
