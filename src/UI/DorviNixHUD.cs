@@ -379,7 +379,7 @@ namespace DorviNix.UI
 			Rect rect = new Rect(272f, Screen.height - 104f, 60f, 60f);
 			float normalized = elixir != null ? elixir.CooldownNormalized : 0f;
 			bool ready = elixir != null && elixir.IsReady;
-			DrawPanel(rect, elixir != null && elixir.IsReady
+			DrawPanel(rect, ready
 				? new Color(0.11f, 0.025f, 0.018f, 0.92f)
 				: new Color(0.035f, 0.035f, 0.040f, 0.9f));
 			Rect iconRect = new Rect(rect.x + 5f, rect.y + 5f, rect.width - 10f, rect.height - 10f);

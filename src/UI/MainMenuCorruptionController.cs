@@ -767,7 +767,7 @@ namespace DorviNix.UI
                 var v1 = new Vector3(v0.x, half, v0.z);
                 var v2 = new Vector3(Mathf.Cos(a1) * radius, -half, Mathf.Sin(a1) * radius);
                 var v3 = new Vector3(v2.x, half, v2.z);
-                var root = vertices.Count;
+                var sideStart = vertices.Count;
                 vertices.Add(v0);
                 vertices.Add(v1);
                 vertices.Add(v3);
@@ -776,12 +776,12 @@ namespace DorviNix.UI
                 uvs.Add(new Vector2(0f, 1f));
                 uvs.Add(new Vector2(1f, 1f));
                 uvs.Add(new Vector2(1f, 0f));
-                triangles.Add(root);
-                triangles.Add(root + 1);
-                triangles.Add(root + 2);
-                triangles.Add(root);
-                triangles.Add(root + 2);
-                triangles.Add(root + 3);
+                triangles.Add(sideStart);
+                triangles.Add(sideStart + 1);
+                triangles.Add(sideStart + 2);
+                triangles.Add(sideStart);
+                triangles.Add(sideStart + 2);
+                triangles.Add(sideStart + 3);
             }
 
             var topCenter = vertices.Count;

@@ -416,25 +416,25 @@ namespace DorviNix.World
 
         private static Transform FindPlayer()
         {
-            GameObject byTag = null;
+            GameObject playerObject = null;
             try
             {
                 // FindWithTag throws UnityException when the tag is not defined. That case falls
                 // through to the name lookup.
-                byTag = GameObject.FindWithTag("Player");
+                playerObject = GameObject.FindWithTag("Player");
             }
             catch (UnityException)
             {
-                byTag = null;
+                playerObject = null;
             }
 
-            if (byTag == null)
+            if (playerObject == null)
             {
                 // The Russian name is tried before the English one.
-                byTag = GameObject.Find("Галахад") ?? GameObject.Find("Galahad");
+                playerObject = GameObject.Find("Галахад") ?? GameObject.Find("Galahad");
             }
 
-            return byTag != null ? byTag.transform : null;
+            return playerObject != null ? playerObject.transform : null;
         }
 
         private static readonly Vector3 FountainCenter = new Vector3(2f, 0f, 49.5f);

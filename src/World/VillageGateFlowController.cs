@@ -302,20 +302,20 @@ namespace DorviNix.World
             }
         }
 
-        private void SetPlayerControls(bool enabled)
+        private void SetPlayerControls(bool controlsEnabled)
         {
             // Disabling and re-enabling are mirrored. The slash controller is switched off first
             // when locking and switched on last when unlocking, so it never runs while movement or
             // dash are in an intermediate state.
-            if (!enabled && holyDashSlash != null)
+            if (!controlsEnabled && holyDashSlash != null)
             {
                 holyDashSlash.enabled = false;
             }
 
             if (movement != null)
             {
-                movement.enabled = enabled;
-                if (!enabled)
+                movement.enabled = controlsEnabled;
+                if (!controlsEnabled)
                 {
                     movement.ResetMotionState();
                 }
@@ -323,10 +323,10 @@ namespace DorviNix.World
 
             if (dash != null)
             {
-                dash.enabled = enabled;
+                dash.enabled = controlsEnabled;
             }
 
-            if (enabled && holyDashSlash != null)
+            if (controlsEnabled && holyDashSlash != null)
             {
                 holyDashSlash.enabled = true;
             }
