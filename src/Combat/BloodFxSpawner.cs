@@ -194,11 +194,12 @@ namespace DorviNix.Combat
                         continue;
                     }
 
-                    if (!found || Mathf.Abs(hit.point.y - origin.y) < bestHeightGap)
+                    var heightGap = Mathf.Abs(hit.point.y - origin.y);
+                    if (!found || heightGap < bestHeightGap)
                     {
                         found = true;
                         bestHit = hit;
-                        bestHeightGap = Mathf.Abs(hit.point.y - origin.y);
+                        bestHeightGap = heightGap;
                     }
                 }
 
