@@ -24,8 +24,8 @@ public class CapitalTests
         File.Delete(prefs);
         // EnemyAttackCoordinator keeps its attack slots and global pause across runs.
         Type coordinator = typeof(DemonAIController).Assembly.GetType("DorviNix.Enemies.EnemyAttackCoordinator");
-        ((HashSet<int>)coordinator.GetField("ActiveAttackers", (System.Reflection.BindingFlags)40).GetValue(null)).Clear();
-        coordinator.GetField("nextGlobalAttackTime", (System.Reflection.BindingFlags)40).SetValue(null, 0f);
+        ((HashSet<int>)coordinator.GetField("ActiveAttackers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        coordinator.GetField("nextGlobalAttackTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
     }
 
     private static GameObject Hero => GameObject.Find("Галахад");

@@ -63,8 +63,8 @@ public class EnemyCombatTests : IDisposable
     public void Dispose()
     {
         Type coordinator = typeof(DemonAIController).Assembly.GetType("DorviNix.Enemies.EnemyAttackCoordinator");
-        ((HashSet<int>)coordinator.GetField("ActiveAttackers", (System.Reflection.BindingFlags)40).GetValue(null)).Clear();
-        coordinator.GetField("nextGlobalAttackTime", (System.Reflection.BindingFlags)40).SetValue(null, 0f);
+        ((HashSet<int>)coordinator.GetField("ActiveAttackers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        coordinator.GetField("nextGlobalAttackTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
     }
 
     private static T Find<T>(string name) where T : Component => GameObject.Find(name).GetComponent<T>();
@@ -261,7 +261,7 @@ public class EnemyCombatTests : IDisposable
     {
         Start(() => BuildDemon("Демон", new Vector3(0f, 0f, 40f)));
         var ai = Find<DemonAIController>("Демон");
-        var bypassUntil = typeof(DemonAIController).GetField("obstacleBypassUntil", (System.Reflection.BindingFlags)36);
+        var bypassUntil = typeof(DemonAIController).GetField("obstacleBypassUntil", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
         Vector3 start = ai.transform.position;
         for (int frame = 0; frame < 8 * 60; frame++)
         {

@@ -31,8 +31,8 @@ public class VillageTests : IDisposable
     public void Dispose()
     {
         Type coordinator = typeof(DemonAIController).Assembly.GetType("DorviNix.Enemies.EnemyAttackCoordinator");
-        ((HashSet<int>)coordinator.GetField("ActiveAttackers", (System.Reflection.BindingFlags)40).GetValue(null)).Clear();
-        coordinator.GetField("nextGlobalAttackTime", (System.Reflection.BindingFlags)40).SetValue(null, 0f);
+        ((HashSet<int>)coordinator.GetField("ActiveAttackers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        coordinator.GetField("nextGlobalAttackTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
     }
 
     private static Transform Hero => GameObject.FindWithTag("Player").transform;
