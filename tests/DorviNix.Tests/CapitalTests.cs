@@ -23,9 +23,7 @@ public class CapitalTests
         Environment.SetEnvironmentVariable("DORVINIX_PREFS", prefs);
         File.Delete(prefs);
         // EnemyAttackCoordinator keeps its attack slots and global pause across runs.
-        Type coordinator = typeof(DemonAIController).Assembly.GetType("DorviNix.Enemies.EnemyAttackCoordinator");
-        ((HashSet<int>)coordinator.GetField("ActiveAttackers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
-        coordinator.GetField("nextGlobalAttackTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
+        EnemyCombatTests.ResetAttackCoordinator();
     }
 
     private static GameObject Hero => GameObject.Find("Галахад");

@@ -60,7 +60,9 @@ public class EnemyCombatTests : IDisposable
 
     /// <summary>EnemyAttackCoordinator keeps its statics across runs (it has no reset): each test
     /// starts and leaves it with free slots and no global pause.</summary>
-    public void Dispose()
+    public void Dispose() => ResetAttackCoordinator();
+
+    internal static void ResetAttackCoordinator()
     {
         Type coordinator = typeof(DemonAIController).Assembly.GetType("DorviNix.Enemies.EnemyAttackCoordinator");
         ((HashSet<int>)coordinator.GetField("ActiveAttackers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();

@@ -30,9 +30,7 @@ public class VillageTests : IDisposable
     /// <summary>EnemyAttackCoordinator keeps its statics across runs: free slots, no global pause.</summary>
     public void Dispose()
     {
-        Type coordinator = typeof(DemonAIController).Assembly.GetType("DorviNix.Enemies.EnemyAttackCoordinator");
-        ((HashSet<int>)coordinator.GetField("ActiveAttackers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
-        coordinator.GetField("nextGlobalAttackTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
+        EnemyCombatTests.ResetAttackCoordinator();
     }
 
     private static Transform Hero => GameObject.FindWithTag("Player").transform;
